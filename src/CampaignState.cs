@@ -4,13 +4,6 @@ using System.Text.RegularExpressions;
 
 namespace Lanravan
 {
-    public enum CampaignPhase
-    {
-        Day,
-        Night,
-        Ending
-    }
-
     /// <summary>Versioned whole-run progress. Settings are deliberately separate.</summary>
     public sealed class CampaignState
     {

@@ -1,5 +1,11 @@
 namespace Lanravan
 {
+    /// <summary>Unity's built-in layers that the UI code names.</summary>
+    public static class Layer
+    {
+        public const int UI = 5;
+    }
+
     public enum CampaignPhase
     {
         Day = 0,

@@ -307,7 +307,7 @@ namespace Lanravan
             // settings.
             ApplySettings();
             // Stormy is read only after the night is loaded.
-            if (sound != null) sound.SetMood(director.Stormy ? SoundMood.NightStorm : SoundMood.Night);
+            if (sound != null) sound.SetMood(director.Stormy ? SoundMood.Storm : SoundMood.Night);
             // Set last: Poll does nothing until the night is fully entered.
             InNight = true;
         }

@@ -108,7 +108,7 @@ namespace Lanravan
             if (score == null) return;
             ShowTexts($"Проведено {demo.Saved} / {demo.Ships.Length}",
                 demo.Hint,
-                demo.Mode == DemoMode.Intro ? "Мик: «Поможешь провести корабли?»\nEnter — начать"
+                demo.Mode == DemoMode.Ready ? "Мик: «Поможешь провести корабли?»\nEnter — начать"
                     : demo.Mode == DemoMode.Paused ? "Пауза\nEsc — продолжить"
                     : demo.Mode == DemoMode.Failed ? demo.Result + "\nR — повторить"
                     : demo.Mode == DemoMode.Won ? "Все корабли прошли!\nR — новая попытка" : "");

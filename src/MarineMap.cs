@@ -40,6 +40,13 @@ namespace Lanravan
             // Height is dropped; only the projection onto the sea plane counts.
             return new Vector2(Vector3.Dot(point, MapRight), Vector3.Dot(point, MapForward));
         }
+        /// <summary>Where the ray meets the sea plane; false when it misses it.</summary>
+        public static bool TryProject(Ray ray, out Vector3 point)
+        {
+            bool hit = SeaPlane.Raycast(ray, out float enter);
+            point = hit ? ray.GetPoint(enter) : Vector3.zero;
+            return hit;
+        }
         public static Vector3 ClampToSea(Vector3 point)
         {
             Vector2 map = ToMap(point);

@@ -241,14 +241,14 @@ namespace Lanravan
             // Each Toby cue fires 10 s ahead and carries the seconds left. Sorted tobyTimes let
             // one index walk through them. A Toby ship due at 60 is cued at 50 with 10.
             while (tobyAnnounced < tobyTimes.Count && elapsed + 0.00001 >= tobyTimes[tobyAnnounced] - 10) {
-                events.Add(new NightEvent(NightEventType.TobyArrivalCue, -1, default, Mathf.Max(0, tobyTimes[tobyAnnounced] - Elapsed)));
+                events.Add(new NightEvent(NightEventType.TobyIncoming, -1, default, Mathf.Max(0, tobyTimes[tobyAnnounced] - Elapsed)));
                 tobyAnnounced++;
             }
             bool freeBerth = !ships.Exists(s => s.IsToby && !s.Resolved);
             schedule.Update(elapsed, ships, events, pending,
                 canSpawn && elapsed <= Config.durationSeconds - 20f + 0.00001, SpawnShip, freeBerth);
             // A countdown is shown only when no delivery is under way. Otherwise it is 0.
-            bool toby = Delivery.Stage == DeliveryStage.NotScheduled || Delivery.Stage == DeliveryStage.Complete || Delivery.Stage == DeliveryStage.Lost;
+            bool toby = Delivery.Stage == DeliveryStage.Expected || Delivery.Stage == DeliveryStage.Complete || Delivery.Stage == DeliveryStage.Lost;
             Delivery.SecondsUntilSpawn = toby ? schedule.SecondsToToby(elapsed) : 0;
         }
 
@@ -311,12 +311,12 @@ namespace Lanravan
             ship.Fate = fate;
             if (Signal.FocusId == ship.Id) Cancel();
             // A lost Toby ship counts in LostRuns, not in Lost. Its stage becomes Lost only from
-            // AtSea or NotScheduled.
+            // AtSea or Expected.
             if (ship.IsToby)
             {
                 TobyLost = true;
                 Delivery.LostRuns++;
-                if (Delivery.Stage == DeliveryStage.AtSea || Delivery.Stage == DeliveryStage.NotScheduled)
+                if (Delivery.Stage == DeliveryStage.AtSea || Delivery.Stage == DeliveryStage.Expected)
                     Delivery.Stage = DeliveryStage.Lost;
             }
             else if (fate == ShipFate.Wrecked) Wrecked++;
@@ -329,24 +329,24 @@ namespace Lanravan
         {
             // Repeat calls after dawn do nothing.
             if (Phase == NightPhase.Won) return;
-            if (Delivery.Stage == DeliveryStage.NotScheduled) Delivery.Stage = DeliveryStage.Lost;
+            if (Delivery.Stage == DeliveryStage.Expected) Delivery.Stage = DeliveryStage.Lost;
             AtSeaAtDawn = 0;
             // Only ships that have been visible count as at sea at dawn.
             foreach (var s in ships) if (!s.Resolved && !s.IsToby && !s.Invulnerable && s.HasBeenVisible) AtSeaAtDawn++;
             Phase = NightPhase.Won;
             Cancel(); schedule.Clear(); pending.Clear();
-            events.Add(new NightEvent(NightEventType.ShiftWon, -1, default, Config.durationSeconds));
-            events.Add(new NightEvent(NightEventType.FuelRecord, -1, default, Fuel.Amount));
+            events.Add(new NightEvent(NightEventType.Won, -1, default, Config.durationSeconds));
+            events.Add(new NightEvent(NightEventType.Dawn, -1, default, Fuel.Amount));
         }
 
         void FuelEvents()
         {
-            // Low and critical are announced once per shift. Empty is armed again by FuelGained
+            // Low and critical are announced once per shift. Empty is armed again by FuelRestored
             // once fuel rises above 0.
             if (Fuel.Amount <= 25 && !lowAnnounced) { lowAnnounced = true; events.Add(new NightEvent(NightEventType.FuelLow, -1, default, Fuel.Amount)); }
             if (Fuel.Amount <= 10 && !criticalAnnounced) { criticalAnnounced = true; events.Add(new NightEvent(NightEventType.FuelCritical, -1, default, Fuel.Amount)); }
             if (Fuel.Amount <= 0 && !emptyAnnounced) { emptyAnnounced = true; events.Add(new NightEvent(NightEventType.FuelEmpty, -1, default, 0)); }
-            if (Fuel.Amount > 0 && emptyAnnounced) { emptyAnnounced = false; events.Add(new NightEvent(NightEventType.FuelGained, -1, default, Fuel.Amount)); }
+            if (Fuel.Amount > 0 && emptyAnnounced) { emptyAnnounced = false; events.Add(new NightEvent(NightEventType.FuelRestored, -1, default, Fuel.Amount)); }
         }
 
         public bool Hold(Vector2 point)
@@ -372,7 +372,7 @@ namespace Lanravan
             // The ship is null when nothing has focus. Only a valid release adds to Commands.
             bool valid = Signal.Release(ship, point, Interactive && Fuel.SignalRate > 0);
             if (valid) ship.Commands++;
-            events.Add(new NightEvent(valid ? NightEventType.SignalSent : NightEventType.SignalRejected, ship != null ? ship.Id : -1, point));
+            events.Add(new NightEvent(valid ? NightEventType.CourseAccepted : NightEventType.CourseRejected, ship != null ? ship.Id : -1, point));
             return valid;
         }
 

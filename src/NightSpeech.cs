@@ -87,7 +87,7 @@ namespace Lanravan
                             { Story(talk, "N05_RAD_03"); }
                             else if (ev.Value >= 1f)
                             { Once(talk, perfectFlip++ % 2 == 0 ? "MIC_PERFECT_01" : "MIC_PERFECT_02", SpeechKind.Story, 4f); }
-                            else if (savedKind == ShipKind.Cargo)
+                            else if (savedKind == ShipKind.Barge)
                             { talk.Say("CAP_REACT_01", SpeechKind.Reaction, 10f); }
                             else if (savedKind == ShipKind.Large)
                             { talk.Say("CAP_REACT_02", SpeechKind.Reaction, 10f); }
@@ -180,7 +180,7 @@ namespace Lanravan
                     talk.Say("MIC_SYS_05", SpeechKind.Warning, 10f);
                     // A large ship's captain line takes precedence over the cargo one.
                     if (ships[a].Kind == ShipKind.Large || ships[b].Kind == ShipKind.Large) { talk.Say("CAP_REACT_04", SpeechKind.Story, 3f); }
-                    else if (ships[a].Kind == ShipKind.Cargo || ships[b].Kind == ShipKind.Cargo) { talk.Say("CAP_REACT_03", SpeechKind.Story, 3f); }
+                    else if (ships[a].Kind == ShipKind.Barge || ships[b].Kind == ShipKind.Barge) { talk.Say("CAP_REACT_03", SpeechKind.Story, 3f); }
                 }
             }
         }

@@ -104,7 +104,7 @@ namespace Lanravan
                 {
                     // Resolved ships, Toby and ships not yet on the sea are not counted.
                     if (candidate.Resolved || candidate.IsToby || !candidate.HasEntered) continue;
-                    if (candidate.Kind == ShipKind.Fisherman) sailing.Add(candidate);
+                    if (candidate.Kind == ShipKind.Fishing) sailing.Add(candidate);
                     else if (candidate.Kind == ShipKind.Barge) barge = candidate;
                     else largeShip = candidate;
                 }

@@ -331,7 +331,7 @@ namespace Lanravan
             sim.StartShift();
             dialogue.Clear();
             speech.Step(dialogue, 3, sim, new[] { new NightEvent(NightEventType.TobyIncoming, -1, default, 0f) },
-                shiftFailed: false);
+                tutorialBusy: false);
             // Two waiting lines mean the exchange queued its rest behind the opening line.
             Require(dialogue.Current.id == "N03_RAD_01" && dialogue.Queue.Waiting == 2,
                 "Night 3: Toby's approach opens his exchange with Lanravan.");
@@ -340,10 +340,10 @@ namespace Lanravan
             // simulation is reused.
             speech.Reset();
             speech.Step(dialogue, 4, sim, new[] { new NightEvent(NightEventType.CargoDelivered, -1, default, 0f) },
-                shiftFailed: false);
+                tutorialBusy: false);
             Require(dialogue.Current.id == "N04_RAD_04", "Night 4: Toby breathes out after the delivery.");
             speech.Step(dialogue, 4, sim, new[] { new NightEvent(NightEventType.FuelLow, -1, default, 0f) },
-                shiftFailed: false);
+                tutorialBusy: false);
             // A fuel warning must replace the story line that is playing, not wait behind it.
             Require(dialogue.Current.id == "MIC_SYS_01", "A fuel warning cuts in over the story.");
             dialogue.Clear();

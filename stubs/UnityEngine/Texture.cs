@@ -1,0 +1,197 @@
+// Stand-in for Unity's Texture2D, RenderTexture and Sprite: pixel buffers kept on the CPU (row 0 at
+// the bottom, as in Unity), ReadPixels from the active render texture, and sprite geometry that
+// follows from rect, pivot and pixels per unit. The GPU is a device: nothing is uploaded or drawn.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public enum TextureFormat { RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+
+    public enum RenderTextureFormat { ARGB32 = 0 }
+
+    public sealed class Texture2D : Object
+    {
+        int m_Width, m_Height;
+        TextureFormat m_Format;
+        bool m_MipChain;
+        Color32[] m_Pixels;
+
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain)
+        {
+            if (width <= 0 || height <= 0)
+                throw new ArgumentException("Texture dimensions must be positive: " + width + " x " + height);
+            m_Width = width;
+            m_Height = height;
+            m_Format = format;
+            m_MipChain = mipChain;
+            m_Pixels = new Color32[width * height];
+            // New textures start transparent black; a format without alpha reads alpha as 255.
+            if (!HasAlpha) for (int i = 0; i < m_Pixels.Length; i++) m_Pixels[i].a = 255;
+        }
+
+        Texture2D() { }
+
+        public int width { get { return m_Width; } }
+        public int height { get { return m_Height; } }
+
+        internal TextureFormat format { get { return m_Format; } }
+        internal bool HasAlpha { get { return m_Format != TextureFormat.RGB24; } }
+
+        // The pixels left to right, bottom row first.
+        public Color32[] GetPixels32() { return (Color32[])m_Pixels.Clone(); }
+
+        public void SetPixels32(Color32[] colors)
+        {
+            if (colors == null || colors.Length != m_Pixels.Length)
+                throw new ArgumentException("SetPixels32 called with invalid number of pixels in the array");
+            Array.Copy(colors, m_Pixels, m_Pixels.Length);
+            if (!HasAlpha) for (int i = 0; i < m_Pixels.Length; i++) m_Pixels[i].a = 255;
+        }
+
+        // Uploads to the GPU in Unity; here the CPU copy is the texture.
+        public void Apply() { }
+
+        // Copies the source rectangle of RenderTexture.active (bottom-left origin) into this
+        // texture with its lower-left corner at (destX, destY). Parts outside either are skipped.
+        public void ReadPixels(Rect source, int destX, int destY)
+        {
+            var from = RenderTexture.active;
+            if (from == null) return; // the screen: nothing was drawn there
+            int sx = (int)source.x, sy = (int)source.y, w = (int)source.width, h = (int)source.height;
+            for (int row = 0; row < h; row++)
+            {
+                int fy = sy + row, ty = destY + row;
+                if (fy < 0 || fy >= from.height || ty < 0 || ty >= m_Height) continue;
+                for (int col = 0; col < w; col++)
+                {
+                    int fx = sx + col, tx = destX + col;
+                    if (fx < 0 || fx >= from.width || tx < 0 || tx >= m_Width) continue;
+                    var pixel = from.pixels[fy * from.width + fx];
+                    if (!HasAlpha) pixel.a = 255;
+                    m_Pixels[ty * m_Width + tx] = pixel;
+                }
+            }
+        }
+
+        internal Color32 PixelAt(int x, int y) { return m_Pixels[y * m_Width + x]; }
+
+        internal override Object CloneAsset()
+        {
+            var copy = new Texture2D();
+            copy.m_Width = m_Width;
+            copy.m_Height = m_Height;
+            copy.m_Format = m_Format;
+            copy.m_MipChain = m_MipChain;
+            copy.m_Pixels = (Color32[])m_Pixels.Clone();
+            return copy;
+        }
+    }
+
+    public sealed class RenderTexture : Object
+    {
+        static RenderTexture s_Active;
+        static readonly List<RenderTexture> s_Pool = new List<RenderTexture>();
+
+        int m_Width, m_Height, m_Depth;
+        RenderTextureFormat m_Format;
+        internal Color32[] pixels;
+
+        RenderTexture(int width, int height, int depth, RenderTextureFormat format)
+        {
+            m_Width = Math.Max(1, width);
+            m_Height = Math.Max(1, height);
+            m_Depth = depth;
+            m_Format = format;
+            pixels = new Color32[m_Width * m_Height];
+        }
+
+        public int width { get { return m_Width; } }
+        public int height { get { return m_Height; } }
+
+        // The render target that ReadPixels reads from; null is the screen.
+        public static RenderTexture active { get { return s_Active; } set { s_Active = value; } }
+
+        // A pooled texture of that size and format, or a new one.
+        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format)
+        {
+            for (int i = 0; i < s_Pool.Count; i++)
+            {
+                var pooled = s_Pool[i];
+                if (IsNull(pooled)) { s_Pool.RemoveAt(i--); continue; }
+                if (pooled.m_Width == width && pooled.m_Height == height && pooled.m_Depth == depthBuffer && pooled.m_Format == format)
+                {
+                    s_Pool.RemoveAt(i);
+                    return pooled;
+                }
+            }
+            return new RenderTexture(width, height, depthBuffer, format) { name = "TempBuffer" };
+        }
+
+        public static void ReleaseTemporary(RenderTexture temp)
+        {
+            if (IsNull(temp) || s_Pool.Contains(temp)) return;
+            s_Pool.Add(temp);
+        }
+
+        // What Camera.Render leaves in its target: every pixel cleared to the colour.
+        internal void Fill(Color color)
+        {
+            Color32 c = color;
+            for (int i = 0; i < pixels.Length; i++) pixels[i] = c;
+        }
+
+        internal override Object CloneAsset()
+        {
+            var copy = new RenderTexture(m_Width, m_Height, m_Depth, m_Format);
+            Array.Copy(pixels, copy.pixels, pixels.Length);
+            return copy;
+        }
+
+        internal override void DestroyNow()
+        {
+            base.DestroyNow();
+            if (ReferenceEquals(s_Active, this)) s_Active = null;
+            s_Pool.Remove(this);
+        }
+    }
+
+    public sealed class Sprite : Object
+    {
+        Texture2D m_Texture;
+        Rect m_Rect;
+        Vector2 m_Pivot; // normalised 0..1 within the rect
+        float m_PixelsPerUnit = 100f;
+        Vector4 m_Border;
+
+        Sprite() { }
+
+        // pivot is normalised (0,0 bottom-left .. 1,1 top-right of the rect), as in Unity.
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
+        {
+            if (pixelsPerUnit <= 0) pixelsPerUnit = 100f;
+            return new Sprite { m_Texture = texture, m_Rect = rect, m_Pivot = pivot, m_PixelsPerUnit = pixelsPerUnit };
+        }
+
+        // Local bounds: the rect in world units, centred away from the pivot; no depth.
+        public Bounds bounds
+        {
+            get
+            {
+                float w = m_Rect.width / m_PixelsPerUnit, h = m_Rect.height / m_PixelsPerUnit;
+                var center = new Vector3((0.5f - m_Pivot.x) * w, (0.5f - m_Pivot.y) * h, 0f);
+                return new Bounds(center, new Vector3(w, h, 0f));
+            }
+        }
+
+        public Rect rect { get { return m_Rect; } }
+
+        // Left, bottom, right, top border sizes in pixels (used by sliced images).
+        public Vector4 border { get { return m_Border; } }
+
+        internal Texture2D texture { get { return m_Texture; } }
+        internal float pixelsPerUnit { get { return m_PixelsPerUnit; } }
+        internal Vector2 pivotNormalized { get { return m_Pivot; } }
+        internal void SetBorder(Vector4 value) { m_Border = value; }
+    }
+}
