@@ -13,8 +13,8 @@ namespace Lanravan
         public const float CreditsSeconds = 10f;
         public const float FadeSeconds = 1.2f;
         public const string Credits =
-            "Ксения Galreriaа\n" +
-            "Ростислав Galreria\n\n" +
+            "Анна Светлова\n" +
+            "Олег Светлов\n\n" +
             "Сделано для геймджема, ноябрь 2026\n\n" +
             "Спасибо, что не дали погаснуть маяку";
 

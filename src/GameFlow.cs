@@ -288,9 +288,10 @@ namespace Lanravan
             // starts only once that story has been played.
             bool teach = novel != null && campaign.Episode == 1 && !campaign.TutorialDone;
             bool brief = novel != null && !teach && campaign.Episode == 2 && briefed != 2;
-            // While the story plays, the night neither starts nor takes input. The callback below
-            // releases both and begins the shift.
-            director.AutoStart = !teach && !brief;
+            // While the story plays, the night takes no input. Night 1's tutorial already starts
+            // behind its novel; the briefing holds night 2 until the callback below releases
+            // both and begins the shift.
+            director.AutoStart = !brief;
             director.InputLocked = teach || brief;
             // Loaded before the story plays, so the night is already set up behind it.
             director.LoadNight(campaign.Episode, campaign.TutorialDone);

@@ -315,6 +315,7 @@ namespace Lanravan
             if (ship.IsToby)
             {
                 TobyLost = true;
+                Cause = cause;
                 Delivery.LostRuns++;
                 if (Delivery.Stage == DeliveryStage.AtSea || Delivery.Stage == DeliveryStage.Expected)
                     Delivery.Stage = DeliveryStage.Lost;

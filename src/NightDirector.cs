@@ -453,7 +453,7 @@ namespace Lanravan
 
             gauges.SetState(sim.Config.number, sim.Remaining, sim.Config.durationSeconds, sim.Fuel.Amount);
             // The lamp's brightness is a night-level truth; the map material follows it.
-            map.SetBeamStrength(sim.Fuel.Level == FuelLevel.Empty ? 0 : sim.Fuel.Level == FuelLevel.Low ? 1 : 0.5f);
+            map.SetBeamStrength(sim.Fuel.Level == FuelLevel.Empty ? 0 : sim.Fuel.Level == FuelLevel.Normal ? 1 : 0.5f);
 
             ShipState selected = Focused(sim);
             ShipActor actor = null;

@@ -14,7 +14,7 @@ namespace Lanravan
 
     /// <summary>
     /// Voiced speech shares one voice, so lines must not overlap. Requests
-    /// wait their turn behind a short gap. Results are spaced at least nine
+    /// wait their turn behind a short gap. Reactions are spaced at least nine
     /// seconds apart. The same refusal is not repeated within three seconds.
     /// A tutorial cuts ordinary story short.
     /// </summary>
@@ -25,7 +25,7 @@ namespace Lanravan
         public const float RefusalRepeat = 3f;
         readonly List<SpeechItem> waiting = new List<SpeechItem>();
         float elapsed, gap;
-        /// Far enough back that the first result is not held back.
+        /// Far enough back that the first reaction is not held back.
         float sinceReaction = 9f;
         float sinceRefusal = 3f;
         string lastRefusal;
@@ -52,8 +52,8 @@ namespace Lanravan
         public bool Request(string id, SpeechKind kind, float seconds, float maxWait = 10f)
         {
             if (string.IsNullOrEmpty(id)) return false;
-            // A result within nine seconds of the last result's start is dropped, not queued.
-            if (kind == SpeechKind.Result && sinceReaction < ReactionPause) return false;
+            // A reaction within nine seconds of the last reaction's start is dropped, not queued.
+            if (kind == SpeechKind.Reaction && sinceReaction < ReactionPause) return false;
             if (kind == SpeechKind.Refusal && id == lastRefusal
                                            && sinceRefusal < RefusalRepeat) return false;
             // A repeat of the line now speaking is ignored.
@@ -71,8 +71,8 @@ namespace Lanravan
                 Start(item);
                 return true;
             }
-            // Results and refusals never queue: they play now or not at all.
-            if (kind == SpeechKind.Result || kind == SpeechKind.Refusal) return false;
+            // Reactions and refusals never queue: they play now or not at all.
+            if (kind == SpeechKind.Reaction || kind == SpeechKind.Refusal) return false;
             foreach (var queued in waiting)
                 if (queued.Id == id) return false;
             waiting.Add(item);
@@ -144,7 +144,7 @@ namespace Lanravan
             waiting.Clear();
             Current = null;
             gap = 0;
-            // This resets the timers so that the next result or refusal is not held back.
+            // This resets the timers so that the next reaction or refusal is not held back.
             sinceReaction = 9f;
             sinceRefusal = 3f;
             lastRefusal = null;
@@ -157,7 +157,7 @@ namespace Lanravan
             elapsed = 0;
             gap = 0;
             Starts++;
-            if (item.Kind == SpeechKind.Result) sinceReaction = 0;
+            if (item.Kind == SpeechKind.Reaction) sinceReaction = 0;
             if (item.Kind == SpeechKind.Refusal)
             {
                 sinceRefusal = 0;
