@@ -18,8 +18,8 @@ namespace Lanravan.Tests
             Assert.Equal(0.5f, fuel.SignalRate);
             fuel.Tick(15f);
             Assert.Equal(FuelLevel.Critical, fuel.Level);
-            // The tank runs dry 2 s into this tick; the battery is charged with the other 3.
-            fuel.Tick(5f);
+            // The tank runs dry 10 s into this tick; the battery is charged with the other 3.
+            fuel.Tick(13f);
             Assert.Equal(FuelLevel.Empty, fuel.Level);
             Assert.Equal(0f, fuel.SignalRate);
             Assert.Equal(5f, fuel.EmergencyRemaining, 3);
