@@ -150,7 +150,6 @@ namespace UnityEngine.UI
         [SerializeField] ScaleMode m_UiScaleMode = ScaleMode.ConstantPixelSize;
         [SerializeField] Vector2 m_ReferenceResolution = new Vector2(800, 600);
         [SerializeField] ScreenMatchMode m_ScreenMatchMode = ScreenMatchMode.MatchWidthOrHeight;
-        [SerializeField] float m_MatchWidthOrHeight;
         [SerializeField] float m_ScaleFactor = 1f;
 
         public ScaleMode uiScaleMode { get { return m_UiScaleMode; } set { m_UiScaleMode = value; } }
@@ -165,9 +164,7 @@ namespace UnityEngine.UI
             {
                 case ScreenMatchMode.Expand: return Math.Min(w, h);
                 case ScreenMatchMode.Shrink: return Math.Max(w, h);
-                default:
-                    float log = Mathf.Lerp((float)Math.Log(w, 2), (float)Math.Log(h, 2), m_MatchWidthOrHeight);
-                    return (float)Math.Pow(2, log);
+                default: return w; // matching the width (match 0)
             }
         }
     }

@@ -162,7 +162,7 @@ namespace UnityEngine
 
         static bool Serialized(FieldInfo field, bool engine)
         {
-            if (field.IsStatic || field.IsLiteral || field.IsNotSerialized) return false;
+            if (field.IsStatic || field.IsLiteral || field.IsDefined(typeof(NonSerializedAttribute), false)) return false;
             if (engine) return true;
             if (field.IsInitOnly) return false;
             return field.IsPublic || field.IsDefined(typeof(SerializeField), false);

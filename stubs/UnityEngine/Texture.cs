@@ -41,14 +41,6 @@ namespace UnityEngine
         // The pixels left to right, bottom row first.
         public Color32[] GetPixels32() { return (Color32[])m_Pixels.Clone(); }
 
-        public void SetPixels32(Color32[] colors)
-        {
-            if (colors == null || colors.Length != m_Pixels.Length)
-                throw new ArgumentException("SetPixels32 called with invalid number of pixels in the array");
-            Array.Copy(colors, m_Pixels, m_Pixels.Length);
-            if (!HasAlpha) for (int i = 0; i < m_Pixels.Length; i++) m_Pixels[i].a = 255;
-        }
-
         // Uploads to the GPU in Unity; here the CPU copy is the texture.
         public void Apply() { }
 

@@ -10,13 +10,13 @@ namespace UnityEngine.UI
         Color m_NormalColor, m_HighlightedColor, m_PressedColor, m_SelectedColor, m_DisabledColor;
         float m_ColorMultiplier, m_FadeDuration;
 
-        public Color normalColor { get { return m_NormalColor; } set { m_NormalColor = value; } }
+        internal Color normalColor { get { return m_NormalColor; } set { m_NormalColor = value; } }
         public Color highlightedColor { get { return m_HighlightedColor; } set { m_HighlightedColor = value; } }
         public Color pressedColor { get { return m_PressedColor; } set { m_PressedColor = value; } }
-        public Color selectedColor { get { return m_SelectedColor; } set { m_SelectedColor = value; } }
-        public Color disabledColor { get { return m_DisabledColor; } set { m_DisabledColor = value; } }
-        public float colorMultiplier { get { return m_ColorMultiplier; } set { m_ColorMultiplier = value; } }
-        public float fadeDuration { get { return m_FadeDuration; } set { m_FadeDuration = value; } }
+        internal Color selectedColor { get { return m_SelectedColor; } set { m_SelectedColor = value; } }
+        internal Color disabledColor { get { return m_DisabledColor; } set { m_DisabledColor = value; } }
+        internal float colorMultiplier { get { return m_ColorMultiplier; } set { m_ColorMultiplier = value; } }
+        internal float fadeDuration { get { return m_FadeDuration; } set { m_FadeDuration = value; } }
 
         // Unity's default block.
         internal static ColorBlock defaultColorBlock
