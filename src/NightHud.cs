@@ -5,8 +5,7 @@ namespace Lanravan
 {
     /// <summary>
     /// The night's gauges in the top-left corner: the night and its clock over a thin bar that
-    /// drains toward dawn, and the lamp's oil as a bar. The widgets are built in Configure; until
-    /// then SetState only remembers what it was given.
+    /// drains toward dawn, and the lamp's oil as a bar. The widgets are built in Configure.
     /// </summary>
     public sealed class NightHud : MonoBehaviour
     {
@@ -34,7 +33,6 @@ namespace Lanravan
         [SerializeField] private Image oilFillImage;
 
         // The last state given, kept so PrepareForRender can lay it out again.
-        private bool stated;
         private int night;
         private float remaining;
         private float duration;
@@ -69,16 +67,11 @@ namespace Lanravan
             oil = Label("Lamp oil", new Vector2(24f, -50f), new Vector2(220f, 20f), 14, FontStyle.Normal);
             oilFill = Bar("Lamp oil bar", new Vector2(24f, -73f), 8f, OilColor);
             oilFillImage = oilFill.GetComponent<Image>();
-            if (stated) Apply();
         }
 
-        /// <summary>
-        /// Shows the night's number, the time left before dawn and the oil in the lamp. The
-        /// reading is recorded even before Configure has built the widgets.
-        /// </summary>
+        /// <summary>Shows the night's number, the time left before dawn and the oil in the lamp.</summary>
         public void SetState(int number, float remainingSeconds, float durationSeconds, float fuelAmount)
         {
-            stated = true;
             night = number;
             remaining = remainingSeconds;
             duration = durationSeconds;
@@ -93,12 +86,11 @@ namespace Lanravan
         /// </summary>
         public void PrepareForRender()
         {
-            if (stated) Apply();
+            Apply();
         }
 
         private void Apply()
         {
-            if (clock == null) return;
             // Rounded up and never below zero, so 59.2 s reads 1:00 and the last moments read
             // 0:01, never a negative clock.
             int seconds = Mathf.Max(0, Mathf.CeilToInt(remaining));

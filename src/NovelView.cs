@@ -122,17 +122,9 @@ namespace Lanravan
 
         /// <summary>
         /// Shows the first slide. A story already playing is replaced and its callback dropped.
-        /// With nothing to show (no slides, or no Configure yet), done is called at once so the
-        /// night behind is never left waiting.
         /// </summary>
         public void Play(Slide[] story, Action onDone)
         {
-            if (panel == null || story == null || story.Length == 0)
-            {
-                Close();
-                onDone?.Invoke();
-                return;
-            }
             slides = story;
             done = onDone;
             shownFrame = Time.frameCount;

@@ -80,9 +80,6 @@ namespace Lanravan
         /// <summary>Redraws the frame round the given outline, in map coordinates.</summary>
         public void SetCorridor(Vector2[] zone)
         {
-            if (frame == null) return;
-            // Fewer than two corners give no outline, so the frame is left empty.
-            if (zone == null || zone.Length < 2) { frame.positionCount = 0; return; }
             // One point more than the corners: the last repeats the first to close the rectangle.
             var points = new Vector3[zone.Length + 1];
             for (int i = 0; i < points.Length; i++)
@@ -100,7 +97,6 @@ namespace Lanravan
         /// </summary>
         public void AttachDashes(FloatingDashes painted)
         {
-            if (painted == null) return;
             dashes = painted;
             frameRetired = true;
             ApplyCorridor();
