@@ -181,7 +181,7 @@ namespace Lanravan
             return true;
         }
 
-        private Text Label(string label, int size, Color tint)
+        internal Text Label(string label, int size, Color tint)
         {
             var holder = new GameObject(label, typeof(RectTransform), typeof(Text));
             holder.layer = 5;

@@ -40,7 +40,8 @@ namespace Lanravan
         public void Configure(Canvas parent, Material line)
         {
             canvas = parent;
-            status = Label("Pier status", 14, new Color32(255, 214, 120, 255));
+            // The line is one of the overlay's labels, since this view sits on the overlay.
+            status = GetComponent<NightOverlay>().Label("Pier status", 14, new Color32(255, 214, 120, 255));
             status.fontStyle = FontStyle.Bold;
             status.rectTransform.sizeDelta = new Vector2(320, 22);
             var shade = status.gameObject.AddComponent<Outline>();
@@ -145,27 +146,6 @@ namespace Lanravan
             var visible = statusShown
                 && NightOverlay.Place(status.rectTransform, MarineMap.Harbour, canvas.worldCamera, StatusLift);
             if (status.gameObject.activeSelf != visible) status.gameObject.SetActive(visible);
-        }
-
-        private Text Label(string label, int size, Color tint)
-        {
-            var holder = new GameObject(label, typeof(RectTransform), typeof(Text));
-            // Layer 5 is Unity's built-in UI layer.
-            holder.layer = 5;
-            holder.transform.SetParent(transform, false);
-            var box = holder.GetComponent<RectTransform>();
-            // Centre-anchored, as NightOverlay.Place measures from the canvas centre.
-            box.pivot = new Vector2(0.5f, 0.5f);
-            box.anchorMin = box.anchorMax = new Vector2(0.5f, 0.5f);
-            box.sizeDelta = new Vector2(160, 22);
-            var text = holder.GetComponent<Text>();
-            text.font = GameFonts.Body;
-            text.fontSize = size;
-            text.alignment = TextAnchor.MiddleCenter;
-            text.color = tint;
-            // Labels must not catch pointer presses meant for the harbour below them.
-            text.raycastTarget = false;
-            return text;
         }
     }
 }

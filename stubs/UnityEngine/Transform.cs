@@ -145,8 +145,6 @@ namespace UnityEngine
         }
 
         public void SetAsFirstSibling() { SetSiblingIndex(0); }
-
-        internal int childCount { get { return children.Count; } }
     }
 
     public sealed class RectTransform : Transform
