@@ -556,10 +556,10 @@ namespace Lanravan
                 || delivery.Stage == DeliveryStage.Docking;
             if (pier.CorridorActive != active) pier.SetCorridorActive(active);
 
-            // The run shown is runs delivered plus runs lost plus the one awaited, capped at the
-            // total. With 3 runs, 1 delivered, none lost and the next expected, it reads "рейс 2
-            // из 3".
-            int current = Mathf.Min(sim.TobyRuns, delivery.Runs + delivery.LostRuns + (waiting ? 1 : 0));
+            // The run shown is runs delivered plus runs lost plus the one under way or awaited,
+            // capped at the total. With 3 runs, 1 delivered, none lost and the next expected or
+            // at sea, it reads "рейс 2 из 3".
+            int current = Mathf.Min(sim.TobyRuns, delivery.Runs + delivery.LostRuns + 1);
             string round = sim.TobyRuns > 1 ? " · рейс " + Mathf.Max(1, current) + " из " + sim.TobyRuns : "";
             // The thank-you shows for 4 s of live clock after the cargo lands, and while it shows
             // it outranks the next countdown.

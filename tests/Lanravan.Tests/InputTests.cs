@@ -175,6 +175,20 @@ namespace Lanravan.Tests
             int shift = director.ShiftNumber;
             Line("key R");
             Assert.Equal(shift + 1, director.ShiftNumber);
+            // Night 3 has three runs: the first is steered to the berth, and while the second
+            // is at sea the pier names it.
+            var delivery = director.Simulation.Delivery;
+            ShipState toby = null;
+            for (int i = 0; i < 1200 && toby == null; i++)
+            {
+                Player.Frames(1);
+                foreach (var candidate in director.Simulation.Ships) if (candidate.HasEntered && candidate.IsToby) toby = candidate;
+            }
+            Line("down " + At(Screen(toby.Motion.Position)), 1);
+            Line("move " + At(Screen(DeliveryModel.Berth)), 180);
+            Line("up " + At(Screen(DeliveryModel.Berth)));
+            for (int i = 0; i < 3000 && (delivery.Runs == 0 || delivery.Stage != DeliveryStage.AtSea); i++) Player.Frames(1);
+            Assert.EndsWith("рейс 2 из 3", Scene.Find<NightOverlay>().Pier.StatusText);
             Line("wait 6100", 6100);
             Assert.Equal(NightPhase.Won, director.Simulation.Phase);
             Line("key Return");
