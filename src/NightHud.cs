@@ -34,9 +34,7 @@ namespace Lanravan
 
         // The last state given, kept so PrepareForRender can lay it out again.
         private int night;
-        private float remaining;
         private float duration;
-        private float fuel;
 
         /// <summary>
         /// The night's screen-space canvas. GameFlow switches it on for the night and off for the
@@ -73,9 +71,7 @@ namespace Lanravan
         public void SetState(int number, float remainingSeconds, float durationSeconds, float fuelAmount)
         {
             night = number;
-            remaining = remainingSeconds;
             duration = durationSeconds;
-            fuel = fuelAmount;
             State = new Reading(remainingSeconds, fuelAmount / FuelModel.Capacity * 100f);
             Apply();
         }
@@ -93,6 +89,7 @@ namespace Lanravan
         {
             // Rounded up and never below zero, so 59.2 s reads 1:00 and the last moments read
             // 0:01, never a negative clock.
+            float remaining = State.RemainingSeconds;
             int seconds = Mathf.Max(0, Mathf.CeilToInt(remaining));
             clock.text = "Ночь " + night + " · " + seconds / 60 + ":" + (seconds % 60).ToString("00");
             // The time bar is full at dusk and empty at dawn. A night without a length shows it
@@ -103,7 +100,7 @@ namespace Lanravan
             oil.text = "Жир в фонаре · " + Mathf.Max(0, Mathf.CeilToInt(percent)) + "%";
             oilFill.anchorMax = new Vector2(Mathf.Clamp01(percent / 100f), 1f);
             // At a quarter or less the bar turns the colour of a warning.
-            oilFillImage.color = fuel <= FuelModel.LowThreshold ? LowOilColor : OilColor;
+            oilFillImage.color = percent <= FuelModel.LowThreshold / FuelModel.Capacity * 100f ? LowOilColor : OilColor;
         }
 
         private Text Label(string name, Vector2 position, Vector2 size, int fontSize, FontStyle style)

@@ -19,8 +19,6 @@ namespace Lanravan
         [SerializeField] private RectTransform progressFill;
         [SerializeField] private LineRenderer frame;
         [SerializeField] private FloatingDashes dashes;
-        // Set once dashes are attached: the frame then never shows again.
-        [SerializeField] private bool frameRetired;
         [SerializeField] private bool corridorOn;
         [SerializeField] private bool statusShown;
         [SerializeField] private bool progressShown;
@@ -99,7 +97,6 @@ namespace Lanravan
         public void AttachDashes(FloatingDashes painted)
         {
             dashes = painted;
-            frameRetired = true;
             ApplyCorridor();
         }
 
@@ -111,7 +108,7 @@ namespace Lanravan
 
         private void ApplyCorridor()
         {
-            if (frame != null) frame.enabled = corridorOn && !frameRetired;
+            if (frame != null) frame.enabled = corridorOn && dashes == null;
             if (dashes != null) dashes.Show(corridorOn);
         }
 
