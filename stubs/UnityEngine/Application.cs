@@ -9,7 +9,7 @@ namespace UnityEngine
 {
     public enum RuntimePlatform { LinuxPlayer = 13, WebGLPlayer = 17 }
 
-    public enum FullScreenMode { ExclusiveFullScreen = 0, FullScreenWindow = 1, MaximizedWindow = 2, Windowed = 3 }
+    public enum FullScreenMode { FullScreenWindow = 1, Windowed = 3 }
 
     public static class Application
     {
@@ -103,6 +103,6 @@ namespace UnityEngine
         public static void Log(object message) { Console.Out.WriteLine(message); }
         public static void LogWarning(object message) { Console.Out.WriteLine("Warning: " + message); }
         public static void LogError(object message) { Console.Error.WriteLine(message); }
-        internal static void LogException(Exception error) { Console.Error.WriteLine(error); }
+        internal static void LogException(Exception error) { LogError(error); }
     }
 }

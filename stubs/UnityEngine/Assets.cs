@@ -24,20 +24,14 @@ namespace UnityEngine
 
     public class Material : Object
     {
-        [SerializeField] Shader m_Shader;
         [SerializeField] Color m_Color = Color.white;
 
         public Material(Shader shader)
         {
-            m_Shader = shader;
             objectName = "";
         }
 
-        Material() { }
-
         public Color color { get { return m_Color; } set { m_Color = value; } }
-
-        internal Shader shader { get { return m_Shader; } set { m_Shader = value; } }
     }
 
     public sealed class Font : Object
@@ -51,11 +45,7 @@ namespace UnityEngine
 
         public TextAsset(string text) { m_Text = text ?? ""; }
 
-        TextAsset() { }
-
         public string text { get { return m_Text; } }
-
-        public override string ToString() { return m_Text; }
     }
 
     public static class Resources
@@ -71,10 +61,7 @@ namespace UnityEngine
         {
             string key = path ?? "";
             if (s_Builtin.TryGetValue((typeof(T), key), out var found) && !Object.IsNull(found)) return (T)found;
-            if (typeof(T).IsAbstract) return null;
-            T made;
-            try { made = (T)Activator.CreateInstance(typeof(T), true); }
-            catch (MissingMethodException) { return null; }
+            T made = (T)Activator.CreateInstance(typeof(T), true);
             made.name = System.IO.Path.GetFileNameWithoutExtension(key);
             s_Builtin[(typeof(T), key)] = made;
             return made;

@@ -6,32 +6,24 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum AudioDataLoadState { Unloaded = 0, Loading = 1, Loaded = 2, Failed = 3 }
+    public enum AudioDataLoadState { Unloaded = 0, Loaded = 2 }
 
-    public enum AudioReverbPreset { Off = 0, User = 27 }
+    public enum AudioReverbPreset { User = 27 }
 
     public sealed class AudioClip : Object
     {
-        int m_Samples, m_Channels = 1, m_Frequency = 44100;
-        bool m_Stream;
-        float[] m_Data = Array.Empty<float>();
+        int m_Samples, m_Frequency = 44100;
         AudioDataLoadState m_LoadState = AudioDataLoadState.Unloaded;
 
         AudioClip() { }
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
-            if (lengthSamples <= 0) throw new ArgumentException("Length of created clip must be larger than 0");
-            if (channels <= 0) throw new ArgumentException("Number of channels in created clip must be greater than 0");
-            if (frequency <= 0) throw new ArgumentException("Frequency in created clip must be greater than 0");
             return new AudioClip
             {
                 name = name ?? "",
                 m_Samples = lengthSamples,
-                m_Channels = channels,
                 m_Frequency = frequency,
-                m_Stream = stream,
-                m_Data = new float[(long)lengthSamples * channels],
                 m_LoadState = AudioDataLoadState.Loaded,
             };
         }
@@ -44,38 +36,22 @@ namespace UnityEngine
 
         public AudioDataLoadState loadState { get { return m_LoadState; } }
 
-        internal int channels { get { return m_Channels; } }
         internal int frequency { get { return m_Frequency; } }
 
-        // Data is interleaved by channel; offsetSamples counts frames (per-channel samples). A
-        // write that runs past the end wraps around to the start of the clip, as documented.
+        // Nothing reads the samples back, so they are not kept; the result is still Unity's: false
+        // for no data, for an offset outside the clip or for more data than the clip holds.
         public bool SetData(float[] data, int offsetSamples)
         {
-            if (data == null) throw new NullReferenceException("The data array is null.");
             if (data.Length == 0 || offsetSamples < 0 || offsetSamples >= m_Samples) return false;
-            long total = m_Data.LongLength, at = (long)offsetSamples * m_Channels;
-            long count = Math.Min(data.LongLength, total);
-            for (long i = 0; i < count; i++) m_Data[(at + i) % total] = data[i];
+            long count = Math.Min(data.LongLength, m_Samples);
             return count == data.LongLength;
         }
-
-        internal float[] data { get { return m_Data; } }
 
         // A created clip is already loaded; loading only reports success.
         public bool LoadAudioData()
         {
             if (m_LoadState != AudioDataLoadState.Loaded) m_LoadState = AudioDataLoadState.Loaded;
             return true;
-        }
-
-        internal override Object CloneAsset()
-        {
-            var copy = new AudioClip
-            {
-                m_Samples = m_Samples, m_Channels = m_Channels, m_Frequency = m_Frequency, m_Stream = m_Stream,
-                m_Data = (float[])m_Data.Clone(), m_LoadState = m_LoadState,
-            };
-            return copy;
         }
     }
 
@@ -168,7 +144,6 @@ namespace UnityEngine
         // Layers the clip over whatever plays; 'clip' is left as it is.
         public void PlayOneShot(AudioClip clip, float volumeScale)
         {
-            if (clip == null) { Debug.LogWarning("PlayOneShot was called with a null AudioClip."); return; }
             if (!isActiveAndEnabled) return;
             if (paused) oneShots.Add(clip.length);
             else oneShots.Add(Now + clip.length);

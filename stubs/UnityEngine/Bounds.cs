@@ -1,6 +1,5 @@
 // Stand-in for Unity's UnityEngine.Bounds: an axis-aligned bounding box given by center and extents.
 using System;
-using System.Globalization;
 
 namespace UnityEngine
 {
@@ -16,10 +15,9 @@ namespace UnityEngine
         }
 
         public Vector3 center { get => m_Center; set => m_Center = value; }
-        public Vector3 size { get => m_Extents * 2f; set => m_Extents = value * 0.5f; }
-        public Vector3 extents { get => m_Extents; set => m_Extents = value; }
-        public Vector3 min { get => m_Center - m_Extents; set => SetMinMax(value, max); }
-        public Vector3 max { get => m_Center + m_Extents; set => SetMinMax(min, value); }
+        public Vector3 size { get => m_Extents * 2f; }
+        public Vector3 min { get => m_Center - m_Extents; }
+        public Vector3 max { get => m_Center + m_Extents; }
 
         private void SetMinMax(Vector3 mn, Vector3 mx)
         {
@@ -33,8 +31,5 @@ namespace UnityEngine
             SetMinMax(new Vector3(Math.Min(mn.x, point.x), Math.Min(mn.y, point.y), Math.Min(mn.z, point.z)),
                       new Vector3(Math.Max(mx.x, point.x), Math.Max(mx.y, point.y), Math.Max(mx.z, point.z)));
         }
-
-        public override string ToString() =>
-            string.Format(CultureInfo.InvariantCulture, "Center: {0}, Extents: {1}", m_Center, m_Extents);
     }
 }

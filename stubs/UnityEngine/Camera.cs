@@ -4,9 +4,9 @@ using System;
 
 namespace UnityEngine
 {
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
 
-    public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
+    public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1 }
 
     public sealed class Camera : Behaviour
     {
@@ -120,7 +120,6 @@ namespace UnityEngine
                 var scaler = owner.GetComponentOfType(typeof(UI.CanvasScaler)) as UI.CanvasScaler;
                 return scaler != null && scaler.enabled ? scaler.Factor(PixelSize) : m_ScaleFactor;
             }
-            set { m_ScaleFactor = value; }
         }
 
         internal Camera DrawingCamera { get { return m_RenderMode == RenderMode.ScreenSpaceCamera ? m_Camera : null; } }
@@ -143,9 +142,9 @@ namespace UnityEngine.UI
 {
     public class CanvasScaler : Behaviour
     {
-        public enum ScaleMode { ConstantPixelSize = 0, ScaleWithScreenSize = 1, ConstantPhysicalSize = 2 }
+        public enum ScaleMode { ConstantPixelSize = 0, ScaleWithScreenSize = 1 }
 
-        public enum ScreenMatchMode { MatchWidthOrHeight = 0, Expand = 1, Shrink = 2 }
+        public enum ScreenMatchMode { MatchWidthOrHeight = 0, Expand = 1 }
 
         [SerializeField] ScaleMode m_UiScaleMode = ScaleMode.ConstantPixelSize;
         [SerializeField] Vector2 m_ReferenceResolution = new Vector2(800, 600);
@@ -163,7 +162,6 @@ namespace UnityEngine.UI
             switch (m_ScreenMatchMode)
             {
                 case ScreenMatchMode.Expand: return Math.Min(w, h);
-                case ScreenMatchMode.Shrink: return Math.Max(w, h);
                 default: return w; // matching the width (match 0)
             }
         }

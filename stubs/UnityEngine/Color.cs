@@ -1,6 +1,4 @@
 // Stand-in for Unity's UnityEngine.Color: an RGBA colour of floats with Unity's documented semantics.
-using System.Globalization;
-
 namespace UnityEngine
 {
     public struct Color
@@ -24,12 +22,5 @@ namespace UnityEngine
         // Unity compares colours as Vector4s.
         public static bool operator ==(Color x, Color y) => new Vector4(x.r, x.g, x.b, x.a) == new Vector4(y.r, y.g, y.b, y.a);
         public static bool operator !=(Color x, Color y) => !(x == y);
-
-        public override bool Equals(object other) =>
-            other is Color c && r.Equals(c.r) && g.Equals(c.g) && b.Equals(c.b) && a.Equals(c.a);
-        public override int GetHashCode() =>
-            r.GetHashCode() ^ (g.GetHashCode() << 2) ^ (b.GetHashCode() >> 2) ^ (a.GetHashCode() >> 1);
-        public override string ToString() =>
-            string.Format(CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
     }
 }

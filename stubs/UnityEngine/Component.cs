@@ -72,11 +72,11 @@ namespace UnityEngine
         }
 
         // Calls a message method (public or not, with no parameters) if this type declares one.
-        internal object Send(string message, params object[] arguments)
+        internal object Send(string message)
         {
             var method = Messages.Find(GetType(), message);
             if (method == null) return null;
-            try { return method.Invoke(this, arguments.Length == 0 ? null : arguments); }
+            try { return method.Invoke(this, null); }
             catch (TargetInvocationException error) { Debug.LogException(error.InnerException ?? error); }
             return null;
         }
@@ -95,7 +95,7 @@ namespace UnityEngine
             for (var t = type; t != null && t != typeof(Behaviour); t = t.BaseType)
             {
                 foreach (var method in t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    if (method.Name == name && (method.GetParameters().Length == 0 || name == "OnApplicationFocus"))
+                    if (method.Name == name && method.GetParameters().Length == 0)
                     { found = method; break; }
                 if (found != null) break;
             }
@@ -118,7 +118,6 @@ namespace UnityEngine
         public static T CreateInstance<T>() where T : ScriptableObject
         {
             var made = (T)Activator.CreateInstance(typeof(T), true);
-            made.name = "";
             return made;
         }
     }

@@ -13,11 +13,6 @@ namespace UnityEngine.EventSystems
         public static EventSystem current
         {
             get { return systems.Count > 0 ? systems[0] : null; }
-            set
-            {
-                if (value == null || !systems.Remove(value)) return;
-                systems.Insert(0, value);
-            }
         }
 
         [NonSerialized] GameObject selected;

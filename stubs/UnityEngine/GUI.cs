@@ -16,18 +16,18 @@ namespace UnityEngine
             fontSize = other.fontSize;
         }
 
-        public GUIStyleState normal { get; set; }
+        public GUIStyleState normal { get; }
         public int fontSize { get; set; }
     }
 
     public sealed class GUISkin
     {
-        public GUIStyle label { get; set; } = new GUIStyle();
+        public GUIStyle label { get; } = new GUIStyle();
     }
 
     public static class GUI
     {
-        public static GUISkin skin { get; set; } = new GUISkin();
+        public static GUISkin skin { get; } = new GUISkin();
 
         public static void Label(Rect position, string text, GUIStyle style) { }
     }

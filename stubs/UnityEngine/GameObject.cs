@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum PrimitiveType { Sphere = 0, Capsule = 1, Cylinder = 2, Cube = 3, Plane = 4, Quad = 5 }
+    public enum PrimitiveType { Cube = 3 }
 
     public sealed class GameObject : Object
     {
@@ -16,8 +16,6 @@ namespace UnityEngine
         internal bool activeSelfField = true;
         Transform transformField;
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name) : this(name, Array.Empty<Type>()) { }
 
         public GameObject(string name, params Type[] components)
@@ -27,7 +25,7 @@ namespace UnityEngine
                 if (type != typeof(Transform) && type != typeof(RectTransform)) AddComponent(type);
         }
 
-        GameObject(string name, bool rect, bool dormant) { Init(name, rect); }
+        GameObject(string name, bool rect) { Init(name, rect); }
 
         void Init(string label, bool rect)
         {
@@ -38,10 +36,9 @@ namespace UnityEngine
             All.Add(this);
         }
 
-        internal static GameObject CreateDormant(string name, bool rect) { return new GameObject(name, rect, true); }
+        internal static GameObject CreateDormant(string name, bool rect) { return new GameObject(name, rect); }
 
         public Transform transform { get { return transformField; } }
-        public GameObject gameObject { get { return this; } }
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public bool activeSelf { get { return activeSelfField; } }

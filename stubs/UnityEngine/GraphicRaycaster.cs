@@ -8,7 +8,6 @@ namespace UnityEngine.UI
     internal struct UIRaycastHit
     {
         internal Graphic graphic;
-        internal GraphicRaycaster module;
         internal bool overlay;
         internal int sortingOrder;
         internal int depth;
@@ -47,8 +46,8 @@ namespace UnityEngine.UI
             {
                 foreach (var component in t.owner.components)
                 {
-                    if (component is Mask mask && !mask.destroyed && !mask.Passes(screen, cam)) return false;
-                    if (component is RectMask2D clip && !clip.destroyed && !clip.Passes(screen, cam)) return false;
+                    if (component is Mask mask && !mask.destroyed && !Mask.Passes(mask, screen, cam)) return false;
+                    if (component is RectMask2D clip && !clip.destroyed && !Mask.Passes(clip, screen, cam)) return false;
                 }
                 if (t == canvas.transform) break;
             }
@@ -77,7 +76,6 @@ namespace UnityEngine.UI
                 hits.Add(new UIRaycastHit
                 {
                     graphic = graphic,
-                    module = this,
                     overlay = cam == null,
                     sortingOrder = canvas.sortingOrder,
                     depth = i,

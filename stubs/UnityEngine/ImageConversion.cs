@@ -11,8 +11,6 @@ namespace UnityEngine
     {
         public static byte[] EncodeToPNG(this Texture2D tex)
         {
-            if (ReferenceEquals(tex, null)) throw new ArgumentNullException(nameof(tex));
-            if (tex == null) throw new ArgumentException("The texture has been destroyed.");
             int width = tex.width, height = tex.height;
             bool alpha = tex.HasAlpha;
             int channels = alpha ? 4 : 3;

@@ -23,8 +23,8 @@ namespace UnityEngine
 
     public sealed class Event
     {
-        // Unity's values for the events the player sends besides the three above.
-        internal const EventType MouseMove = (EventType)2, Repaint = (EventType)7;
+        // Unity's value for the event the player sends besides the three above.
+        internal const EventType Repaint = (EventType)7;
 
         public EventType type { get; set; }
         public KeyCode keyCode { get; set; }

@@ -21,22 +21,7 @@ namespace UnityEngine
 
         public static T FromJson<T>(string json)
         {
-            if (string.IsNullOrEmpty(json)) return default(T);
-            var type = typeof(T);
-            if (typeof(Object).IsAssignableFrom(type))
-                throw new ArgumentException("Cannot deserialize JSON to new instances of type '" + type.Name + ".'");
-            try
-            {
-                return JsonSerializer.Deserialize<T>(json, s_Options);
-            }
-            catch (JsonException error)
-            {
-                throw new ArgumentException("JSON parse error: " + error.Message, error);
-            }
-            catch (NotSupportedException error)
-            {
-                throw new ArgumentException("JSON parse error: " + error.Message, error);
-            }
+            return JsonSerializer.Deserialize<T>(json, s_Options);
         }
 
         // Replaces System.Text.Json's members of an object type with the fields Unity serializes.
@@ -65,7 +50,7 @@ namespace UnityEngine
 
         static bool IsSerializedField(FieldInfo field)
         {
-            if (field.IsStatic || field.IsLiteral || field.IsInitOnly || field.IsDefined(typeof(NonSerializedAttribute), false)) return false;
+            if (field.IsInitOnly || field.IsDefined(typeof(NonSerializedAttribute), false)) return false;
             if (!field.IsPublic && !field.IsDefined(typeof(SerializeField), false)) return false;
             return IsSerializableType(field.FieldType, true);
         }

@@ -2,7 +2,6 @@
 // serialized fields copied and inside references remapped), Destroy at the end of the frame,
 // DestroyImmediate at once, and the searches over the live objects.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
 
@@ -10,14 +9,14 @@ namespace UnityEngine
 {
     public enum FindObjectsInactive { Exclude = 0, Include = 1 }
 
-    public enum FindObjectsSortMode { None = 0, InstanceID = 1 }
+    public enum FindObjectsSortMode { None = 0 }
 
     public class Object
     {
         [NonSerialized] internal string objectName = "";
         [NonSerialized] internal bool destroyed;
 
-        public virtual string name { get { return objectName; } set { objectName = value ?? ""; } }
+        public virtual string name { get { return objectName; } set { objectName = value; } }
 
         internal static bool IsNull(Object o) { return ReferenceEquals(o, null) || o.destroyed; }
 
@@ -30,8 +29,6 @@ namespace UnityEngine
 
         public static bool operator !=(Object a, Object b) { return !(a == b); }
 
-        public static implicit operator bool(Object o) { return !IsNull(o); }
-
         public override bool Equals(object other)
         {
             if (other is Object o) return this == o;
@@ -39,8 +36,6 @@ namespace UnityEngine
         }
 
         public override int GetHashCode() { return System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this); }
-
-        public override string ToString() { return name + " (" + GetType().FullName + ")"; }
 
         // ---- Searches -------------------------------------------------------------------------
 
@@ -101,8 +96,7 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original, Transform parent) where T : Object
         {
-            if (IsNull(original)) throw new ArgumentException("The Object you want to instantiate is null.");
-            GameObject source = original is GameObject g ? g : original is Component c ? c.gameObject : null;
+            GameObject source = original is Component c ? c.gameObject : null;
             if (source == null)
             {
                 var copy = (T)original.CloneAsset();
@@ -114,13 +108,7 @@ namespace UnityEngine
             root.name = source.name + "(Clone)";
             foreach (var pair in map)
                 if (pair.Key is Component from) CopyFields(from, (Component)pair.Value, map);
-            var rootTransform = root.transform;
-            if (parent != null) rootTransform.SetParent(parent, false);
-            else
-            {
-                rootTransform.localPosition = source.transform.position;
-                rootTransform.localRotation = source.transform.rotation;
-            }
+            root.transform.SetParent(parent, false);
             if (root.activeInHierarchy) root.Activate();
             return (T)map[original];
         }
@@ -177,15 +165,15 @@ namespace UnityEngine
                 {
                     if (!Serialized(field, engine)) continue;
                     object value = field.GetValue(from);
-                    if (!CopyValue(value, field.FieldType, map, engine, out object copied)) continue;
+                    if (!CopyValue(value, field.FieldType, map, out object copied)) continue;
                     field.SetValue(to, copied);
                 }
             }
         }
 
-        // Unity serializes plain values, references to engine objects, arrays and lists of
-        // those, and [Serializable] classes (by value). Anything else keeps the clone's own value.
-        static bool CopyValue(object value, Type type, Dictionary<Object, Object> map, bool engine, out object copied)
+        // Unity serializes plain values, references to engine objects and arrays of those.
+        // Anything else keeps the clone's own value.
+        static bool CopyValue(object value, Type type, Dictionary<Object, Object> map, out object copied)
         {
             copied = value;
             if (typeof(Object).IsAssignableFrom(type))
@@ -201,24 +189,8 @@ namespace UnityEngine
                 var element = type.GetElementType();
                 var array = Array.CreateInstance(element, source.Length);
                 for (int i = 0; i < source.Length; i++)
-                    if (CopyValue(source.GetValue(i), element, map, engine, out var item)) array.SetValue(item, i);
+                    if (CopyValue(source.GetValue(i), element, map, out var item)) array.SetValue(item, i);
                 copied = array;
-                return true;
-            }
-            if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
-            {
-                var element = type.GetGenericArguments()[0];
-                var list = (IList)Activator.CreateInstance(type);
-                foreach (var item in (IList)value)
-                    list.Add(CopyValue(item, element, map, engine, out var c) ? c : null);
-                copied = list;
-                return true;
-            }
-            if (!engine && type.IsDefined(typeof(SerializableAttribute), false) && type.GetConstructor(Type.EmptyTypes) != null)
-            {
-                var fresh = Activator.CreateInstance(type);
-                CopySerialized(value, fresh, type, map, false);
-                copied = fresh;
                 return true;
             }
             return false;

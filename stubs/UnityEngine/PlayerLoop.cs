@@ -75,7 +75,7 @@ namespace UnityEngine
 
         internal static void StartCoroutine(MonoBehaviour owner, IEnumerator routine)
         {
-            if (Step(owner, routine)) coroutines.Add(new KeyValuePair<MonoBehaviour, IEnumerator>(owner, routine));
+            if (Step(routine)) coroutines.Add(new KeyValuePair<MonoBehaviour, IEnumerator>(owner, routine));
         }
 
         internal static void StopCoroutines(GameObject go)
@@ -83,7 +83,7 @@ namespace UnityEngine
             coroutines.RemoveAll(pair => pair.Key.owner == go);
         }
 
-        static bool Step(MonoBehaviour owner, IEnumerator routine)
+        static bool Step(IEnumerator routine)
         {
             try { return routine.MoveNext(); }
             catch (Exception error) { Debug.LogException(error); return false; }
@@ -127,7 +127,7 @@ namespace UnityEngine
             foreach (var pair in coroutines.ToArray())
             {
                 if (!coroutines.Contains(pair)) continue;
-                if (pair.Key.destroyed || !pair.Key.owner.activeInHierarchy || !Step(pair.Key, pair.Value)) coroutines.Remove(pair);
+                if (pair.Key.destroyed || !pair.Key.owner.activeInHierarchy || !Step(pair.Value)) coroutines.Remove(pair);
             }
             Starts();
             Send("LateUpdate");
@@ -157,7 +157,7 @@ namespace UnityEngine
         public static float time { get { return inFixed ? fixedTime : now; } }
         public static float unscaledDeltaTime { get { return FrameSeconds; } }
         public static float unscaledTime { get { return now; } }
-        public static float fixedDeltaTime { get { return fixedDelta; } set { fixedDelta = value; } }
+        public static float fixedDeltaTime { get { return fixedDelta; } }
 
         internal static void BeginFrame()
         {
@@ -175,6 +175,6 @@ namespace UnityEngine
 
         internal static void EndFixedSteps() { inFixed = false; }
 
-        internal static void Reset() { now = fixedTime = 0; fixedDelta = 0.02f; frameCount = 0; inFixed = false; }
+        internal static void Reset() { now = fixedTime = 0; frameCount = 0; inFixed = false; }
     }
 }

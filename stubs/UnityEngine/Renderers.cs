@@ -4,7 +4,7 @@ using System;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
+    public enum ShadowCastingMode { Off = 0, On = 1 }
 }
 
 namespace UnityEngine
@@ -17,8 +17,6 @@ namespace UnityEngine
         [SerializeField] int m_SortingOrder;
         [SerializeField] Rendering.ShadowCastingMode m_CastShadows = Rendering.ShadowCastingMode.On;
         [SerializeField] bool m_ReceiveShadows = true;
-        [SerializeField] bool m_HasCustomBounds;
-        [SerializeField] Bounds m_CustomBounds;
 
         public bool enabled { get { return m_Enabled; } set { m_Enabled = value; } }
         public Material sharedMaterial { get { return m_Material; } set { m_Material = value; } }
@@ -30,12 +28,10 @@ namespace UnityEngine
         public Rendering.ShadowCastingMode shadowCastingMode { get { return m_CastShadows; } set { m_CastShadows = value; } }
         public bool receiveShadows { get { return m_ReceiveShadows; } set { m_ReceiveShadows = value; } }
 
-        // The world-space axis-aligned box around what this renderer draws. Setting it overrides
-        // the computed box, as Unity's setter does.
+        // The world-space axis-aligned box around what this renderer draws.
         public Bounds bounds
         {
-            get { return m_HasCustomBounds ? m_CustomBounds : WorldBounds(); }
-            set { m_CustomBounds = value; m_HasCustomBounds = true; }
+            get { return WorldBounds(); }
         }
 
         internal virtual Bounds WorldBounds() { return new Bounds(transform.position, Vector3.zero); }
@@ -57,13 +53,6 @@ namespace UnityEngine
 
     public class MeshRenderer : Renderer
     {
-        internal override Bounds WorldBounds()
-        {
-            var filter = owner.GetComponentOfType(typeof(MeshFilter)) as MeshFilter;
-            var mesh = filter != null ? filter.sharedMesh : null;
-            if (mesh == null) return base.WorldBounds();
-            return ThroughTransform(mesh.bounds);
-        }
     }
 
     public sealed class SpriteRenderer : Renderer
@@ -107,11 +96,6 @@ namespace UnityEngine
 
         public void SetPosition(int index, Vector3 position)
         {
-            if (index < 0 || index >= m_Positions.Length)
-            {
-                Debug.LogError("LineRenderer.SetPosition index out of bounds!");
-                return;
-            }
             m_Positions[index] = position;
         }
 
@@ -129,16 +113,6 @@ namespace UnityEngine
             int count = Math.Min(positions.Length, m_Positions.Length);
             Array.Copy(m_Positions, positions, count);
             return count;
-        }
-
-        internal override Bounds WorldBounds()
-        {
-            if (m_Positions.Length == 0) return base.WorldBounds();
-            var t = transform;
-            Vector3 Point(int i) { return m_UseWorldSpace ? m_Positions[i] : t.TransformPoint(m_Positions[i]); }
-            var result = new Bounds(Point(0), Vector3.zero);
-            for (int i = 1; i < m_Positions.Length; i++) result.Encapsulate(Point(i));
-            return result;
         }
     }
 }

@@ -6,7 +6,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+    public enum TextureFormat { RGB24 = 3, RGBA32 = 4 }
 
     public enum RenderTextureFormat { ARGB32 = 0 }
 
@@ -14,28 +14,21 @@ namespace UnityEngine
     {
         int m_Width, m_Height;
         TextureFormat m_Format;
-        bool m_MipChain;
         Color32[] m_Pixels;
 
         public Texture2D(int width, int height, TextureFormat format, bool mipChain)
         {
-            if (width <= 0 || height <= 0)
-                throw new ArgumentException("Texture dimensions must be positive: " + width + " x " + height);
             m_Width = width;
             m_Height = height;
             m_Format = format;
-            m_MipChain = mipChain;
             m_Pixels = new Color32[width * height];
             // New textures start transparent black; a format without alpha reads alpha as 255.
             if (!HasAlpha) for (int i = 0; i < m_Pixels.Length; i++) m_Pixels[i].a = 255;
         }
 
-        Texture2D() { }
-
         public int width { get { return m_Width; } }
         public int height { get { return m_Height; } }
 
-        internal TextureFormat format { get { return m_Format; } }
         internal bool HasAlpha { get { return m_Format != TextureFormat.RGB24; } }
 
         // The pixels left to right, bottom row first.
@@ -64,19 +57,6 @@ namespace UnityEngine
                     m_Pixels[ty * m_Width + tx] = pixel;
                 }
             }
-        }
-
-        internal Color32 PixelAt(int x, int y) { return m_Pixels[y * m_Width + x]; }
-
-        internal override Object CloneAsset()
-        {
-            var copy = new Texture2D();
-            copy.m_Width = m_Width;
-            copy.m_Height = m_Height;
-            copy.m_Format = m_Format;
-            copy.m_MipChain = m_MipChain;
-            copy.m_Pixels = (Color32[])m_Pixels.Clone();
-            return copy;
         }
     }
 
@@ -132,37 +112,20 @@ namespace UnityEngine
             Color32 c = color;
             for (int i = 0; i < pixels.Length; i++) pixels[i] = c;
         }
-
-        internal override Object CloneAsset()
-        {
-            var copy = new RenderTexture(m_Width, m_Height, m_Depth, m_Format);
-            Array.Copy(pixels, copy.pixels, pixels.Length);
-            return copy;
-        }
-
-        internal override void DestroyNow()
-        {
-            base.DestroyNow();
-            if (ReferenceEquals(s_Active, this)) s_Active = null;
-            s_Pool.Remove(this);
-        }
     }
 
     public sealed class Sprite : Object
     {
-        Texture2D m_Texture;
         Rect m_Rect;
         Vector2 m_Pivot; // normalised 0..1 within the rect
         float m_PixelsPerUnit = 100f;
-        Vector4 m_Border;
 
         Sprite() { }
 
         // pivot is normalised (0,0 bottom-left .. 1,1 top-right of the rect), as in Unity.
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
         {
-            if (pixelsPerUnit <= 0) pixelsPerUnit = 100f;
-            return new Sprite { m_Texture = texture, m_Rect = rect, m_Pivot = pivot, m_PixelsPerUnit = pixelsPerUnit };
+            return new Sprite { m_Rect = rect, m_Pivot = pivot, m_PixelsPerUnit = pixelsPerUnit };
         }
 
         // Local bounds: the rect in world units, centred away from the pivot; no depth.
@@ -178,12 +141,8 @@ namespace UnityEngine
 
         public Rect rect { get { return m_Rect; } }
 
-        // Left, bottom, right, top border sizes in pixels (used by sliced images).
-        public Vector4 border { get { return m_Border; } }
-
-        internal Texture2D texture { get { return m_Texture; } }
-        internal float pixelsPerUnit { get { return m_PixelsPerUnit; } }
-        internal Vector2 pivotNormalized { get { return m_Pivot; } }
-        internal void SetBorder(Vector4 value) { m_Border = value; }
+        // Left, bottom, right, top border sizes in pixels (used by sliced images): a sprite made
+        // by Create has none.
+        public Vector4 border { get { return Vector4.zero; } }
     }
 }

@@ -66,51 +66,30 @@ namespace UnityEngine
             set { localRotation = parentTransform == null ? value : Quaternion.Inverse(parentTransform.rotation) * value; }
         }
 
-        internal Vector3 lossyScale
-        {
-            get
-            {
-                if (Driven(out _, out _, out var s)) return s;
-                return parentTransform == null ? m_LocalScale : Vector3.Scale(parentTransform.lossyScale, m_LocalScale);
-            }
-        }
-
         public Vector3 right
         {
             get { return Quaternion.Rotate(rotation, new Vector3(1, 0, 0)); }
-            set { rotation = Quaternion.FromToRotation(new Vector3(1, 0, 0), value); }
         }
 
         public Vector3 up
         {
             get { return Quaternion.Rotate(rotation, new Vector3(0, 1, 0)); }
-            set { rotation = Quaternion.FromToRotation(new Vector3(0, 1, 0), value); }
         }
 
         public Vector3 forward
         {
             get { return Quaternion.Rotate(rotation, new Vector3(0, 0, 1)); }
-            set { rotation = Quaternion.LookRotation(value, new Vector3(0, 1, 0)); }
         }
 
-        public Transform parent { get { return parentTransform; } set { SetParent(value, true); } }
+        public Transform parent { get { return parentTransform; } }
 
         public void SetParent(Transform parent, bool worldPositionStays)
         {
             if (parent == parentTransform) return;
-            Vector3 worldPosition = position, scale = lossyScale;
-            Quaternion worldRotation = rotation;
             bool before = owner.activeInHierarchy;
             bool after = owner.activeSelf && (parent == null || parent.owner.activeInHierarchy);
             if (before && !after) owner.Deactivate();
             SetParentRaw(parent);
-            if (worldPositionStays)
-            {
-                position = worldPosition;
-                rotation = worldRotation;
-                var parentScale = parent == null ? Vector3.one : parent.lossyScale;
-                localScale = Divide(scale, parentScale);
-            }
             if (!before && after) owner.Activate();
         }
 
@@ -232,11 +211,6 @@ namespace UnityEngine
                 var at = AnchorReference + m_AnchoredPosition;
                 return new Vector3(at.x, at.y, m_LocalPosition.z);
             }
-            set
-            {
-                m_LocalPosition = value;
-                if (parentTransform is RectTransform) m_AnchoredPosition = new Vector2(value.x, value.y) - AnchorReference;
-            }
         }
 
         // The canvas that drives this transform, when this is a root canvas.
@@ -247,8 +221,8 @@ namespace UnityEngine
             if (canvas == null) return null;
             for (var t = parentTransform; t != null; t = t.parentTransform)
                 if (t.owner.GetComponentOfType(typeof(Canvas)) != null) return null;
-            camera = canvas.renderMode == RenderMode.ScreenSpaceCamera ? canvas.worldCamera : null;
-            return canvas.renderMode == RenderMode.WorldSpace ? null : canvas;
+            camera = canvas.DrawingCamera;
+            return canvas;
         }
 
         internal override bool Driven(out Vector3 position, out Quaternion rotation, out Vector3 scale)

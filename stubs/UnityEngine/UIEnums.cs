@@ -7,13 +7,9 @@ namespace UnityEngine
     {
         UpperLeft = 0,
         UpperCenter = 1,
-        UpperRight = 2,
         MiddleLeft = 3,
         MiddleCenter = 4,
-        MiddleRight = 5,
-        LowerLeft = 6,
         LowerCenter = 7,
-        LowerRight = 8,
     }
 
     public enum FontStyle
@@ -27,7 +23,6 @@ namespace UnityEngine
     public enum HorizontalWrapMode
     {
         Wrap = 0,
-        Overflow = 1,
     }
 
     public enum VerticalWrapMode

@@ -9,14 +9,6 @@ namespace UnityEngine.UI
     // Lookups up the transform chain that the UI types share.
     internal static class UIHierarchy
     {
-        // The nearest Canvas component on the object or above it.
-        internal static Canvas NearestCanvas(Transform from)
-        {
-            for (var t = from; t != null; t = t.parentTransform)
-                if (t.owner.GetComponentOfType(typeof(Canvas)) is Canvas canvas) return canvas;
-            return null;
-        }
-
         // The topmost Canvas above the object (the one that decides the camera).
         internal static Canvas RootCanvas(Transform from)
         {
@@ -53,16 +45,13 @@ namespace UnityEngine.UI
         public bool raycastTarget { get { return m_RaycastTarget; } set { m_RaycastTarget = value; } }
 
         public RectTransform rectTransform { get { return transform as RectTransform; } }
-
-        // The canvas this graphic is drawn by: the nearest Canvas up the chain.
-        internal Canvas canvas { get { return UIHierarchy.NearestCanvas(transform); } }
     }
 
     public class Image : Graphic
     {
-        public enum Type { Simple = 0, Sliced = 1, Tiled = 2, Filled = 3 }
+        public enum Type { Simple = 0, Sliced = 1, Filled = 3 }
 
-        public enum FillMethod { Horizontal = 0, Vertical = 1, Radial90 = 2, Radial180 = 3, Radial360 = 4 }
+        public enum FillMethod { Horizontal = 0, Radial360 = 4 }
 
         public enum OriginHorizontal { Left = 0, Right = 1 }
 
@@ -92,8 +81,8 @@ namespace UnityEngine.UI
         [SerializeField] TextAnchor m_Alignment = TextAnchor.UpperLeft;
         [SerializeField] HorizontalWrapMode m_HorizontalOverflow = HorizontalWrapMode.Wrap;
         [SerializeField] VerticalWrapMode m_VerticalOverflow = VerticalWrapMode.Truncate;
-        [SerializeField] internal bool m_RichText = true;
-        [SerializeField] internal float m_LineSpacing = 1f;
+        [SerializeField] bool m_RichText = true;
+        [SerializeField] float m_LineSpacing = 1f;
 
         // The estimate's glyph metrics, as fractions of the font size: there is no font renderer.
         internal const float GlyphWidth = 0.5f, LineHeight = 1.15f;

@@ -1,22 +1,16 @@
 // Stand-in for Unity's UnityEngine.UI Selectable, ColorBlock, Button, Toggle and Slider: state, events and the layout the controls drive; the EventSystem feeds them the pointer.
 using System;
 using UnityEngine.Events;
-using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
     public struct ColorBlock
     {
-        Color m_NormalColor, m_HighlightedColor, m_PressedColor, m_SelectedColor, m_DisabledColor;
-        float m_ColorMultiplier, m_FadeDuration;
+        Color m_HighlightedColor, m_PressedColor, m_DisabledColor;
 
-        internal Color normalColor { get { return m_NormalColor; } set { m_NormalColor = value; } }
         public Color highlightedColor { get { return m_HighlightedColor; } set { m_HighlightedColor = value; } }
         public Color pressedColor { get { return m_PressedColor; } set { m_PressedColor = value; } }
-        internal Color selectedColor { get { return m_SelectedColor; } set { m_SelectedColor = value; } }
         internal Color disabledColor { get { return m_DisabledColor; } set { m_DisabledColor = value; } }
-        internal float colorMultiplier { get { return m_ColorMultiplier; } set { m_ColorMultiplier = value; } }
-        internal float fadeDuration { get { return m_FadeDuration; } set { m_FadeDuration = value; } }
 
         // Unity's default block.
         internal static ColorBlock defaultColorBlock
@@ -25,13 +19,9 @@ namespace UnityEngine.UI
             {
                 return new ColorBlock
                 {
-                    m_NormalColor = new Color32(255, 255, 255, 255),
                     m_HighlightedColor = new Color32(245, 245, 245, 255),
                     m_PressedColor = new Color32(200, 200, 200, 255),
-                    m_SelectedColor = new Color32(245, 245, 245, 255),
                     m_DisabledColor = new Color32(200, 200, 200, 128),
-                    m_ColorMultiplier = 1f,
-                    m_FadeDuration = 0.1f,
                 };
             }
         }
@@ -46,15 +36,6 @@ namespace UnityEngine.UI
         public bool interactable
         {
             get { return m_Interactable; }
-            set
-            {
-                if (m_Interactable == value) return;
-                m_Interactable = value;
-                // A control that stops being interactable gives up the selection.
-                var system = EventSystem.current;
-                if (!value && system != null && system.currentSelectedGameObject == gameObject)
-                    system.SetSelectedGameObject(null);
-            }
         }
 
         public Graphic targetGraphic { get { return m_TargetGraphic; } set { m_TargetGraphic = value; } }
@@ -77,7 +58,7 @@ namespace UnityEngine.UI
 
         [SerializeField] ButtonClickedEvent m_OnClick = new ButtonClickedEvent();
 
-        public ButtonClickedEvent onClick { get { return m_OnClick; } set { m_OnClick = value; } }
+        public ButtonClickedEvent onClick { get { return m_OnClick; } }
 
         internal override bool HandlesClick { get { return true; } }
 
@@ -92,7 +73,7 @@ namespace UnityEngine.UI
     {
         public class ToggleEvent : UnityEvent<bool> { }
 
-        public ToggleEvent onValueChanged = new ToggleEvent();
+        public readonly ToggleEvent onValueChanged = new ToggleEvent();
 
         // The checkmark: shown (its Image enabled) while the toggle is on.
         [SerializeField] internal Graphic graphic;
@@ -144,7 +125,7 @@ namespace UnityEngine.UI
         // Where in the handle the pointer took hold of it, so dragging the handle keeps that grip.
         [NonSerialized] Vector2 dragOffset;
 
-        public SliderEvent onValueChanged { get { return m_OnValueChanged; } set { m_OnValueChanged = value; } }
+        public SliderEvent onValueChanged { get { return m_OnValueChanged; } }
 
         public float minValue
         {
@@ -218,18 +199,8 @@ namespace UnityEngine.UI
             float n = normalizedValue;
             if (m_FillRect != null && Container(m_FillRect) != null)
             {
-                var image = m_FillRect.owner.GetComponentOfType(typeof(Image)) as Image;
-                if (image != null && image.type == Image.Type.Filled)
-                {
-                    image.fillAmount = n;
-                    m_FillRect.anchorMin = Vector2.zero;
-                    m_FillRect.anchorMax = Vector2.one;
-                }
-                else
-                {
-                    m_FillRect.anchorMin = Vector2.zero;
-                    m_FillRect.anchorMax = new Vector2(n, 1f);
-                }
+                m_FillRect.anchorMin = Vector2.zero;
+                m_FillRect.anchorMax = new Vector2(n, 1f);
             }
             if (m_HandleRect != null && Container(m_HandleRect) != null)
             {
@@ -253,11 +224,6 @@ namespace UnityEngine.UI
 
         // Sets the value from a screen point: its proportion along the track, with the pointer's
         // grip on the handle (if it took hold of it) taken off.
-        internal void SetValueFromScreenPoint(Vector2 screen)
-        {
-            SetValueFromScreenPoint(screen, Vector2.zero);
-        }
-
         void SetValueFromScreenPoint(Vector2 screen, Vector2 offset)
         {
             var track = TrackRect;

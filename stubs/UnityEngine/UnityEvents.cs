@@ -15,7 +15,6 @@ namespace UnityEngine.Events
 
         internal void AddCall(Delegate call)
         {
-            if (call == null) throw new ArgumentNullException("call");
             listeners.Add(call);
         }
 

@@ -1,6 +1,5 @@
 // Stand-in for Unity's UnityEngine.Vector2: a 2D vector with Unity's documented semantics.
 using System;
-using System.Globalization;
 
 namespace UnityEngine
 {
@@ -15,7 +14,7 @@ namespace UnityEngine
         public static Vector2 one => new Vector2(1f, 1f);
         public static Vector2 right => new Vector2(1f, 0f);
 
-        internal float Magnitude => (float)Math.Sqrt(x * x + y * y);
+        internal float Magnitude => (float)Math.Sqrt(sqrMagnitude);
         public float sqrMagnitude => x * x + y * y;
 
         public Vector2 normalized
@@ -44,10 +43,5 @@ namespace UnityEngine
         public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
 
         public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
-
-        public override bool Equals(object other) => other is Vector2 v && x.Equals(v.x) && y.Equals(v.y);
-        public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2);
-        public override string ToString() =>
-            string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2})", x, y);
     }
 }

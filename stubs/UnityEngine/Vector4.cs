@@ -18,10 +18,5 @@ namespace UnityEngine
             return dx * dx + dy * dy + dz * dz + dw * dw < 1e-5f * 1e-5f;
         }
         public static bool operator !=(Vector4 a, Vector4 b) => !(a == b);
-
-        public override bool Equals(object other) =>
-            other is Vector4 v && x.Equals(v.x) && y.Equals(v.y) && z.Equals(v.z) && w.Equals(v.w);
-        public override int GetHashCode() =>
-            x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2) ^ (w.GetHashCode() >> 1);
     }
 }
