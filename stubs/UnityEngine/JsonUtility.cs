@@ -2,7 +2,6 @@
 // fields and [SerializeField] private ones, not [NonSerialized] ones, of [Serializable] types),
 // matching JSON names to field names exactly. The parsing itself is System.Text.Json's.
 using System;
-using System.Collections.Generic;
 using System.Reflection;
 using System.Text.Json;
 using System.Text.Json.Serialization.Metadata;
@@ -30,12 +29,11 @@ namespace UnityEngine
             if (info.Kind != JsonTypeInfoKind.Object) return;
             var type = info.Type;
             info.Properties.Clear();
-            var seen = new HashSet<string>(StringComparer.Ordinal);
             for (var t = type; t != null && t != typeof(object) && t != typeof(ValueType); t = t.BaseType)
             {
                 foreach (var field in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (!IsSerializedField(field) || !seen.Add(field.Name)) continue;
+                    if (!IsSerializedField(field)) continue;
                     var property = info.CreateJsonPropertyInfo(field.FieldType, field.Name);
                     var f = field;
                     property.Get = owner => f.GetValue(owner);
@@ -55,19 +53,13 @@ namespace UnityEngine
             return IsSerializableType(field.FieldType, true);
         }
 
-        // The types Unity's serializer writes: plain values, strings, enums, the engine's structs,
-        // [Serializable] classes and structs, and one level of arrays or List<T> of those.
+        // The types Unity's serializer writes that the game reads: plain values, strings,
+        // [Serializable] classes, and one level of arrays of those.
         static bool IsSerializableType(Type type, bool allowCollection)
         {
-            if (type.IsPrimitive || type.IsEnum || type == typeof(string)) return true;
+            if (type.IsPrimitive || type == typeof(string)) return true;
             if (type.IsArray)
                 return allowCollection && type.GetArrayRank() == 1 && IsSerializableType(type.GetElementType(), false);
-            if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
-                return allowCollection && IsSerializableType(type.GetGenericArguments()[0], false);
-            if (typeof(Object).IsAssignableFrom(type)) return false; // object references need the asset database
-            if (type.IsValueType && type.Assembly == typeof(Object).Assembly) return true;
-            if (type.IsAbstract || type.IsInterface || type.IsPointer) return false;
-            if (type.IsGenericTypeDefinition) return false;
             return type.IsDefined(typeof(SerializableAttribute), false);
         }
     }

@@ -5,9 +5,7 @@ namespace UnityEngine.UI
 {
     public class Mask : MonoBehaviour
     {
-        [SerializeField] bool m_ShowMaskGraphic = true;
-
-        public bool showMaskGraphic { get { return m_ShowMaskGraphic; } set { m_ShowMaskGraphic = value; } }
+        public bool showMaskGraphic { get; set; } = true;
 
         // While active and enabled, only points inside the mask's rect reach what is under it.
         internal static bool Passes(Behaviour mask, Vector2 screen, Camera cam)
@@ -24,9 +22,7 @@ namespace UnityEngine.UI
 
     public class Shadow : MonoBehaviour
     {
-        [SerializeField] Color m_EffectColor = new Color(0f, 0f, 0f, 0.5f);
-
-        public Color effectColor { get { return m_EffectColor; } set { m_EffectColor = value; } }
+        public Color effectColor { get; set; } = new Color(0f, 0f, 0f, 0.5f);
     }
 
     public class Outline : Shadow

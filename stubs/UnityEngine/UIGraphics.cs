@@ -56,44 +56,35 @@ namespace UnityEngine.UI
         public enum OriginHorizontal { Left = 0, Right = 1 }
 
         [SerializeField] Sprite m_Sprite;
-        [SerializeField] Type m_Type = Type.Simple;
-        [SerializeField] bool m_PreserveAspect;
-        [SerializeField] FillMethod m_FillMethod = FillMethod.Radial360;
         [SerializeField] float m_FillAmount = 1f;
-        [SerializeField] int m_FillOrigin;
-        [SerializeField] float m_PixelsPerUnitMultiplier = 1f;
 
         public Sprite sprite { get { return m_Sprite; } set { m_Sprite = value; } }
-        public Type type { get { return m_Type; } set { m_Type = value; } }
-        public bool preserveAspect { get { return m_PreserveAspect; } set { m_PreserveAspect = value; } }
-        public FillMethod fillMethod { get { return m_FillMethod; } set { m_FillMethod = value; } }
+        // Drawing settings: nothing is drawn, so they are only kept.
+        public Type type { get; set; }
+        public bool preserveAspect { get; set; }
+        public FillMethod fillMethod { get; set; } = FillMethod.Radial360;
         public float fillAmount { get { return m_FillAmount; } set { m_FillAmount = Mathf.Clamp01(value); } }
-        public int fillOrigin { get { return m_FillOrigin; } set { m_FillOrigin = value; } }
-        public float pixelsPerUnitMultiplier { get { return m_PixelsPerUnitMultiplier; } set { m_PixelsPerUnitMultiplier = Math.Max(0.01f, value); } }
+        public int fillOrigin { get; set; }
+        public float pixelsPerUnitMultiplier { get; set; } = 1f;
     }
 
     public class Text : Graphic
     {
         [SerializeField] string m_Text = "";
-        [SerializeField] Font m_Font;
         [SerializeField] int m_FontSize = 14;
         [SerializeField] FontStyle m_FontStyle = FontStyle.Normal;
-        [SerializeField] TextAnchor m_Alignment = TextAnchor.UpperLeft;
         [SerializeField] HorizontalWrapMode m_HorizontalOverflow = HorizontalWrapMode.Wrap;
-        [SerializeField] VerticalWrapMode m_VerticalOverflow = VerticalWrapMode.Truncate;
-        [SerializeField] bool m_RichText = true;
-        [SerializeField] float m_LineSpacing = 1f;
 
         // The estimate's glyph metrics, as fractions of the font size: there is no font renderer.
         internal const float GlyphWidth = 0.5f, LineHeight = 1.15f;
 
         public string text { get { return m_Text; } set { m_Text = value ?? ""; } }
-        public Font font { get { return m_Font; } set { m_Font = value; } }
+        public Font font { get; set; }
         public int fontSize { get { return m_FontSize; } set { m_FontSize = value; } }
         public FontStyle fontStyle { get { return m_FontStyle; } set { m_FontStyle = value; } }
-        public TextAnchor alignment { get { return m_Alignment; } set { m_Alignment = value; } }
+        public TextAnchor alignment { get; set; } = TextAnchor.UpperLeft;
         public HorizontalWrapMode horizontalOverflow { get { return m_HorizontalOverflow; } set { m_HorizontalOverflow = value; } }
-        public VerticalWrapMode verticalOverflow { get { return m_VerticalOverflow; } set { m_VerticalOverflow = value; } }
+        public VerticalWrapMode verticalOverflow { get; set; } = VerticalWrapMode.Truncate;
 
         // The height the text needs at the rect's current width: the line count (after wrapping,
         // when it wraps) times the line height. An estimate from the font size alone.
@@ -102,7 +93,7 @@ namespace UnityEngine.UI
             get
             {
                 int lines = LineCount();
-                return lines * LineHeight * m_FontSize * m_LineSpacing;
+                return lines * LineHeight * m_FontSize;
             }
         }
 
@@ -112,8 +103,8 @@ namespace UnityEngine.UI
         {
             get
             {
-                string s = m_Text ?? "";
-                if (m_RichText) s = RichTag.Replace(s, "");
+                // Rich text is on, as on a new Text: its tags take no room.
+                string s = RichTag.Replace(m_Text ?? "", "");
                 return s.Replace("\r\n", "\n").Replace('\r', '\n');
             }
         }
