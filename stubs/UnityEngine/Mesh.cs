@@ -95,16 +95,6 @@ namespace UnityEngine
             m_Triangles = (int[])array.Clone();
         }
 
-        internal override Object CloneAsset()
-        {
-            var copy = new Mesh();
-            copy.m_Vertices = (Vector3[])m_Vertices.Clone();
-            copy.m_Colors = (Color[])m_Colors.Clone();
-            copy.m_UV = (Vector2[])m_UV.Clone();
-            copy.m_Triangles = (int[])m_Triangles.Clone();
-            return copy;
-        }
-
         // ---- Built-in primitives ---------------------------------------------------------------
 
         static readonly Dictionary<PrimitiveType, Mesh> primitives = new Dictionary<PrimitiveType, Mesh>();

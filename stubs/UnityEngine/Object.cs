@@ -113,8 +113,8 @@ namespace UnityEngine
             return (T)map[original];
         }
 
-        // Assets (meshes, textures, scriptable objects) copy their own data.
-        internal virtual Object CloneAsset()
+        // An asset (the game clones meshes) is copied field by field, its arrays as fresh copies.
+        Object CloneAsset()
         {
             var copy = (Object)Activator.CreateInstance(GetType(), true);
             CopySerialized(this, copy, GetType(), null, GetType().Assembly == typeof(Object).Assembly);
