@@ -113,7 +113,7 @@ namespace Lanravan
             faceBack.enabled = medallion == null; // the ring carries the backing when it is there
             Image baseFill = faceMask.GetComponent<Image>();
             baseFill.sprite = disc;
-            if (disc == null) { faceMask.enabled = false; baseFill.enabled = false; }
+            faceMask.enabled = baseFill.enabled = disc != null;
         }
 
         /// <summary>Shows a voice line with the speaker's portrait.</summary>

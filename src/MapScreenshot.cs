@@ -10,11 +10,10 @@ namespace Lanravan
         public static void Save(Stage0MapPreview preview, string path, int width = 1280, int height = 720)
         {
             Camera camera = preview.MapCamera;
-            // The camera target, the active texture and the aspect are captured so the finally
-            // block can restore them.
+            // The camera target and the active texture are captured so the finally block can
+            // restore them; the aspect goes back to following the window there.
             RenderTexture previousTarget = camera.targetTexture;
             RenderTexture previousActive = RenderTexture.active;
-            float previousAspect = camera.aspect;
             RenderTexture target = RenderTexture.GetTemporary(width, height, 24, RenderTextureFormat.ARGB32);
             Texture2D image = new Texture2D(width, height, TextureFormat.RGB24, false);
             try
@@ -53,7 +52,7 @@ namespace Lanravan
             {
                 camera.targetTexture = previousTarget;
                 RenderTexture.active = previousActive;
-                camera.aspect = previousAspect;
+                camera.ResetAspect();
                 // Reframing and refitting run again for the restored aspect.
                 preview.FrameCamera();
                 UnityEngine.Object.FindFirstObjectByType<NightArt>()?.Fit();

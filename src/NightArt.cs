@@ -364,6 +364,9 @@ namespace Lanravan
             // without shifting it on screen.
             layers[layers.Count - 1].transform.position =
                 MarineMap.Lamp - view.transform.forward * 0.5f;
+            // A rebuild keeps the storm's tint and the night's rocks setting.
+            SetStorm(Stormy);
+            SetRocks(RocksShown);
         }
 
         // The sea painting covers the view from behind everything. A square

@@ -110,11 +110,13 @@ namespace Lanravan
         /// </summary>
         public void Bind(ShipState external)
         {
-            state = external;
+            // A first activation runs Awake, which makes a state of its own, so the external
+            // one is set after it.
             if (!gameObject.activeSelf)
             {
                 gameObject.SetActive(true);
             }
+            state = external;
         }
 
         /// <summary>

@@ -308,7 +308,7 @@ namespace Lanravan
                 var to = MarineMap.ToWorld(
                     d.x - Wind.x * 0.35f,
                     d.y - Wind.y * 0.35f,
-                    d.z + FlashFade);
+                    d.z + 0.35f);
                 int vi = i * 4, ti = i * 6;
                 v[vi] = to - half; v[vi + 1] = to + half;
                 v[vi + 2] = from + half; v[vi + 3] = from - half;

@@ -35,6 +35,9 @@ namespace UnityEngine
             set { m_Aspect = value; }
         }
 
+        // Ends the effect of setting aspect: it follows the target's pixels again.
+        public void ResetAspect() { m_Aspect = -1f; }
+
         internal float pixelWidthInternal { get { return m_Target != null ? m_Target.width : Screen.width; } }
         internal float pixelHeightInternal { get { return m_Target != null ? m_Target.height : Screen.height; } }
 

@@ -93,6 +93,22 @@ namespace Lanravan.Tests
             Assert.False(MarineRules.ShipsCollide(a, b));
         }
 
+        [Fact]
+        public void AShipViewFromASleepingTemplateShowsTheStateItIsBoundTo()
+        {
+            Player.Reset();
+            var template = new GameObject("Fishing");
+            template.SetActive(false);
+            var data = ScriptableObject.CreateInstance<ShipTypeData>();
+            data.SetDefaults(ShipKind.Fishing);
+            var actor = template.AddComponent<ShipActor>();
+            actor.Configure(0, data, Vector2.zero, 0f, new Material(Shader.Find("Sprites/Default")));
+            var pool = new GameObject("Ship views").AddComponent<ShipViewPool>();
+            pool.Configure(new[] { actor, actor, actor, actor });
+            var ship = new ShipState(7, ShipKind.Fishing, new Vector2(2f, 1f), 90f);
+            Assert.Same(ship, pool.Show(ship, ShipKind.Fishing, false, null).State);
+        }
+
         /// <summary>Each night's replay schedule, played on the simulation, wins with every ship saved.</summary>
         [Theory]
         [InlineData(1)]
