@@ -484,8 +484,9 @@ namespace Lanravan
                     if (!safe && enough && e.Retried)
                         foreach (var start in e.Wave.fallbackStarts)
                             if (Safe(start, e.Wave, ships)) { safe = true; chosen = start; break; }
-                    // RemoveAt shifts the next entry into slot i, so i is not advanced.
-                    if (safe) { spawn(e.Wave, chosen); entries.RemoveAt(i); continue; }
+                    // RemoveAt shifts the next entry into slot i, so i is not advanced. A Toby
+                    // ship spawned here takes the berth for the entries after it.
+                    if (safe) { spawn(e.Wave, chosen); if (e.Wave.toby) tobyFree = false; entries.RemoveAt(i); continue; }
                     e.Due = elapsed + 2; e.Retried = true;
                 }
                 // Pending is rebuilt on every update. It lists warned entries not yet spawned with

@@ -94,6 +94,17 @@ namespace Lanravan.Tests
         }
 
         [Fact]
+        public void TobyRunsDueTogetherSailOneAtATime()
+        {
+            var config = NightConfig.Night(3);
+            foreach (var wave in config.waves) if (wave.toby) wave.time = 6f;
+            var sim = new NightSimulation(config);
+            sim.StartShift();
+            for (int tick = 0; tick < 7 * 60; tick++) sim.Step(1f / 60f);
+            Assert.Single(sim.Ships, ship => ship.IsToby);
+        }
+
+        [Fact]
         public void AShipViewFromASleepingTemplateShowsTheStateItIsBoundTo()
         {
             Player.Reset();
