@@ -126,8 +126,8 @@ namespace Lanravan
         {
             root = new GameObject("Calendar", typeof(RectTransform), typeof(Image)).transform
                 as RectTransform;
-            // Layer 5 is Unity's built-in UI layer, and every piece of the card is put on it.
-            root.gameObject.layer = 5;
+            // Every piece of the card is put on Unity's built-in UI layer.
+            root.gameObject.layer = Layer.UI;
             root.SetParent(parent, false);
             root.anchorMin = Vector2.zero;
             root.anchorMax = Vector2.one;
@@ -326,7 +326,7 @@ namespace Lanravan
         {
             RectTransform rect = new GameObject(label, typeof(RectTransform))
                 .transform as RectTransform;
-            rect.gameObject.layer = 5;
+            rect.gameObject.layer = Layer.UI;
             rect.SetParent(parent, false);
             rect.anchorMin = rect.anchorMax = anchor;
             rect.pivot = pivot;
@@ -338,7 +338,7 @@ namespace Lanravan
         static Image Picture(Transform parent, string label)
         {
             Image image = new GameObject(label, typeof(RectTransform), typeof(Image)).GetComponent<Image>();
-            image.gameObject.layer = 5;
+            image.gameObject.layer = Layer.UI;
             image.transform.SetParent(parent, false);
             // Pictures ignore raycasts so they do not take the clicks meant for the buttons.
             image.raycastTarget = false;
@@ -349,7 +349,7 @@ namespace Lanravan
             TextAnchor alignment, Color color)
         {
             Text text = new GameObject(label, typeof(RectTransform), typeof(Text)).GetComponent<Text>();
-            text.gameObject.layer = 5;
+            text.gameObject.layer = Layer.UI;
             text.transform.SetParent(parent, false);
             text.font = GameFonts.Body;
             text.fontSize = size;
@@ -363,7 +363,7 @@ namespace Lanravan
         static Button MakeButton(Transform parent, string label, Rect at, Color tint)
         {
             GameObject go = new GameObject(label, typeof(RectTransform), typeof(Image), typeof(Button));
-            go.layer = 5;
+            go.layer = Layer.UI;
             go.transform.SetParent(parent, false);
             RectTransform rect = go.transform as RectTransform;
             Place(rect, at);

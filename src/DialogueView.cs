@@ -177,8 +177,7 @@ namespace Lanravan
 
         private static RectTransform Rect(Transform parent, string name, Vector2 anchor, Vector2 position, Vector2 size)
         {
-            // Layer 5 is Unity's built-in UI layer.
-            GameObject go = new GameObject(name, typeof(RectTransform)) { layer = 5 };
+            GameObject go = new GameObject(name, typeof(RectTransform)) { layer = Layer.UI };
             go.transform.SetParent(parent, false);
             RectTransform rt = (RectTransform)go.transform;
             rt.anchorMin = rt.anchorMax = anchor;

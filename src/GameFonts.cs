@@ -55,8 +55,7 @@ namespace Lanravan
             Vector2[] high = { Vector2.one, new Vector2(1f, 0f), new Vector2(0f, 1f), Vector2.one };
             for (int i = 0; i < 4; i++)
             {
-                // Layer 5 is Unity's built-in UI layer.
-                var go = new GameObject("Frame", typeof(RectTransform), typeof(Image)) { layer = 5 };
+                var go = new GameObject("Frame", typeof(RectTransform), typeof(Image)) { layer = Layer.UI };
                 go.transform.SetParent(plate, false);
                 var rt = (RectTransform)go.transform;
                 rt.anchorMin = low[i];

@@ -71,8 +71,7 @@ namespace Lanravan
 
         private Text Label(string name, Vector2 anchor, Vector2 offset, Vector2 size, int fontSize)
         {
-            // Layer 5 is Unity's built-in UI layer.
-            GameObject child = new GameObject(name, typeof(RectTransform), typeof(Text)) { layer = 5 };
+            GameObject child = new GameObject(name, typeof(RectTransform), typeof(Text)) { layer = Layer.UI };
             child.transform.SetParent(transform, false);
             RectTransform rect = child.GetComponent<RectTransform>();
             rect.anchorMin = rect.anchorMax = anchor;

@@ -47,8 +47,7 @@ namespace Lanravan
         {
             canvas = parent;
             transform.SetParent(parent.transform, false);
-            // Layer 5 is Unity's built-in UI layer.
-            gameObject.layer = 5;
+            gameObject.layer = Layer.UI;
             // The gauges stretch over the whole canvas and hang their pieces from its top-left
             // corner.
             RectTransform owner = (RectTransform)transform;
@@ -105,8 +104,7 @@ namespace Lanravan
 
         private Text Label(string name, Vector2 position, Vector2 size, int fontSize, FontStyle style)
         {
-            // Layer 5 is Unity's built-in UI layer.
-            GameObject child = new GameObject(name, typeof(RectTransform), typeof(Text)) { layer = 5 };
+            GameObject child = new GameObject(name, typeof(RectTransform), typeof(Text)) { layer = Layer.UI };
             child.transform.SetParent(transform, false);
             RectTransform rect = child.GetComponent<RectTransform>();
             // Anchored and pivoted top-left, so negative y offsets measure down from the top edge.
@@ -130,7 +128,7 @@ namespace Lanravan
                 new Color32(30, 55, 65, 255));
             // The fill spans the whole track. Apply then narrows anchorMax.x to the share, so 0.4
             // fills 80 of 200 units.
-            GameObject fill = new GameObject(name + " fill", typeof(RectTransform), typeof(Image)) { layer = 5 };
+            GameObject fill = new GameObject(name + " fill", typeof(RectTransform), typeof(Image)) { layer = Layer.UI };
             fill.transform.SetParent(track.transform, false);
             RectTransform fillRect = fill.GetComponent<RectTransform>();
             fillRect.anchorMin = Vector2.zero;
@@ -144,7 +142,7 @@ namespace Lanravan
 
         private static Image Block(string name, Transform parent, Vector2 position, Vector2 size, Color tint)
         {
-            GameObject block = new GameObject(name, typeof(RectTransform), typeof(Image)) { layer = 5 };
+            GameObject block = new GameObject(name, typeof(RectTransform), typeof(Image)) { layer = Layer.UI };
             block.transform.SetParent(parent, false);
             RectTransform rect = block.GetComponent<RectTransform>();
             rect.anchorMin = rect.anchorMax = rect.pivot = new Vector2(0f, 1f);

@@ -100,8 +100,7 @@ namespace Lanravan
         {
             canvas = parent;
             transform.SetParent(parent.transform, false);
-            // Layer 5 is Unity's built-in UI layer.
-            gameObject.layer = 5;
+            gameObject.layer = Layer.UI;
             var full = (RectTransform)transform;
             full.anchorMin = Vector2.zero;
             full.anchorMax = Vector2.one;
@@ -184,7 +183,7 @@ namespace Lanravan
         internal Text Label(string label, int size, Color tint)
         {
             var holder = new GameObject(label, typeof(RectTransform), typeof(Text));
-            holder.layer = 5;
+            holder.layer = Layer.UI;
             holder.transform.SetParent(transform, false);
             var box = holder.GetComponent<RectTransform>();
             box.pivot = new Vector2(0.5f, 0.5f);

@@ -59,8 +59,7 @@ namespace Lanravan
         public void Configure(Camera camera, Dialogue talk)
         {
             dialogue = talk;
-            // Layer 5 is Unity's built-in UI layer.
-            gameObject.layer = 5;
+            gameObject.layer = Layer.UI;
             canvas = gameObject.AddComponent<Canvas>();
             canvas.renderMode = RenderMode.ScreenSpaceCamera;
             canvas.worldCamera = camera;
@@ -185,8 +184,7 @@ namespace Lanravan
 
         private static RectTransform Rect(Transform parent, string name, Vector2 position, Vector2 size)
         {
-            // Layer 5 is Unity's built-in UI layer.
-            GameObject go = new GameObject(name, typeof(RectTransform)) { layer = 5 };
+            GameObject go = new GameObject(name, typeof(RectTransform)) { layer = Layer.UI };
             go.transform.SetParent(parent, false);
             RectTransform rt = (RectTransform)go.transform;
             // Centre-anchored by default, so positions are measured from the middle of the screen.

@@ -46,7 +46,7 @@ namespace Lanravan
             shade.effectColor = new Color(0.04f, 0.08f, 0.12f, 0.9f);
 
             // The track hangs 2 units below the label's bottom centre, 120 × 4.
-            var track = new GameObject("Pier progress", typeof(RectTransform), typeof(Image)) { layer = 5 };
+            var track = new GameObject("Pier progress", typeof(RectTransform), typeof(Image)) { layer = Layer.UI };
             track.transform.SetParent(status.transform, false);
             progressTrack = track.GetComponent<RectTransform>();
             progressTrack.anchorMin = progressTrack.anchorMax = new Vector2(0.5f, 0f);
@@ -55,7 +55,7 @@ namespace Lanravan
             progressTrack.sizeDelta = new Vector2(120, 4);
             track.GetComponent<Image>().color = new Color32(30, 55, 65, 230);
             track.GetComponent<Image>().raycastTarget = false;
-            var fill = new GameObject("Pier progress fill", typeof(RectTransform), typeof(Image)) { layer = 5 };
+            var fill = new GameObject("Pier progress fill", typeof(RectTransform), typeof(Image)) { layer = Layer.UI };
             fill.transform.SetParent(progressTrack, false);
             progressFill = fill.GetComponent<RectTransform>();
             // The fill spans the whole track; ShowStatus narrows anchorMax.x to the progress.

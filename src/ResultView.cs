@@ -30,8 +30,7 @@ namespace Lanravan
         public void Configure(Transform overlay)
         {
             var panelObject = new GameObject("Shift result", typeof(RectTransform), typeof(Image));
-            // Layer 5 is Unity's built-in UI layer.
-            panelObject.layer = 5;
+            panelObject.layer = Layer.UI;
             panelObject.transform.SetParent(overlay, false);
             panel = panelObject.GetComponent<RectTransform>();
             panel.anchorMin = panel.anchorMax = panel.pivot = new Vector2(0.5f, 0.5f);
@@ -137,7 +136,7 @@ namespace Lanravan
 
         private Button MakeButton(string label, out Text caption)
         {
-            var buttonObject = new GameObject(label, typeof(RectTransform), typeof(Image), typeof(Button)) { layer = 5 };
+            var buttonObject = new GameObject(label, typeof(RectTransform), typeof(Image), typeof(Button)) { layer = Layer.UI };
             buttonObject.transform.SetParent(panel, false);
             var rect = buttonObject.GetComponent<RectTransform>();
             // Buttons are anchored at the bottom centre, so y 22 means 22 units above the panel's
@@ -168,7 +167,7 @@ namespace Lanravan
             int fontSize, FontStyle style)
         {
             var textObject = new GameObject(label, typeof(RectTransform), typeof(Text));
-            textObject.layer = 5;
+            textObject.layer = Layer.UI;
             textObject.transform.SetParent(parent, false);
             var rect = textObject.GetComponent<RectTransform>();
             // Labels hang from the top centre, so a negative y offset moves them down into the

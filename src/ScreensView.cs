@@ -53,9 +53,9 @@ namespace Lanravan
 
         public void Configure(Camera camera, Func<string, Sprite> sprite, Sprite endingArt, Sprite menuPicture = null)
         {
-            // Every object this view creates is put on layer 5, including the DefaultControls ones
+            // Every object this view creates is put on the UI layer, including the DefaultControls ones
             // (see SetLayer).
-            gameObject.layer = 5;
+            gameObject.layer = Layer.UI;
             canvas = gameObject.AddComponent<Canvas>();
             canvas.renderMode = RenderMode.ScreenSpaceCamera;
             canvas.worldCamera = camera;
@@ -76,7 +76,7 @@ namespace Lanravan
             {
                 menu = Panel("Menu", Vector2.zero, Vector2.one, new Vector2(0.5f, 0.5f), Vector2.zero, new Color32(22, 36, 54, 255));
                 var art = new GameObject("Menu painting", typeof(RectTransform), typeof(Image), typeof(AspectRatioFitter));
-                art.layer = 5;
+                art.layer = Layer.UI;
                 art.transform.SetParent(menu, false);
                 menuArt = (RectTransform)art.transform;
                 // The picture is gently zoomed about this point in Update.
@@ -307,7 +307,7 @@ namespace Lanravan
         RectTransform Panel(string label, Vector2 anchorMin, Vector2 anchorMax, Vector2 pivot, Vector2 size, Color32 tint)
         {
             var obj = new GameObject(label, typeof(RectTransform), typeof(Image));
-            obj.layer = 5;
+            obj.layer = Layer.UI;
             obj.transform.SetParent(transform, false);
             var rect = obj.GetComponent<RectTransform>();
             rect.anchorMin = anchorMin; rect.anchorMax = anchorMax; rect.pivot = pivot;
@@ -323,7 +323,7 @@ namespace Lanravan
 
         static Text Text(RectTransform parent, string label, string content, int size, FontStyle style, Vector2 offset, Vector2 box, TextAnchor alignment, bool centred = false)
         {
-            var obj = new GameObject(label, typeof(RectTransform), typeof(Text)) { layer = 5 };
+            var obj = new GameObject(label, typeof(RectTransform), typeof(Text)) { layer = Layer.UI };
             obj.transform.SetParent(parent, false);
             var rect = obj.GetComponent<RectTransform>();
             // Centred items hang from the top centre of the parent, the others from the top-left
@@ -368,7 +368,7 @@ namespace Lanravan
         static Button MakeButton(RectTransform parent, string label, Vector2 size, Color32 tint, out Text caption)
         {
             var obj = new GameObject(label, typeof(RectTransform), typeof(Image), typeof(Button));
-            obj.layer = 5;
+            obj.layer = Layer.UI;
             obj.transform.SetParent(parent, false);
             ((RectTransform)obj.transform).sizeDelta = size;
             var image = obj.GetComponent<Image>();
@@ -428,7 +428,7 @@ namespace Lanravan
         {
             // DefaultControls objects do not start on this layer, so the whole subtree is moved,
             // including inactive children.
-            foreach (var item in root.GetComponentsInChildren<Transform>(true)) item.gameObject.layer = 5;
+            foreach (var item in root.GetComponentsInChildren<Transform>(true)) item.gameObject.layer = Layer.UI;
         }
     }
 }

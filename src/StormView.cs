@@ -100,8 +100,7 @@ namespace Lanravan
             fogFilter = Layer("Storm haze", fogMaterial, out fogRenderer);
 
             var go = new GameObject("Storm flash", typeof(RectTransform), typeof(Image));
-            // The built-in UI layer.
-            go.layer = 5;
+            go.layer = Lanravan.Layer.UI;
             flash = go.GetComponent<Image>();
             flash.transform.SetParent(overlay, false);
             // The first sibling is drawn first, so the rest of the overlay stays on top of the
