@@ -493,18 +493,18 @@ namespace Lanravan
             float distance = 0f;
             // Each division runs only when that direction component has the needed sign, so it is
             // never a division by zero.
-            if (start.x < -10f && direction.x > 0f)
-                distance = Mathf.Max(distance, (-10f - start.x) / direction.x);
-            if (start.x > 10f && direction.x < 0f)
-                distance = Mathf.Max(distance, (10f - start.x) / direction.x);
-            if (start.y < -8f && direction.y > 0f)
-                distance = Mathf.Max(distance, (-8f - start.y) / direction.y);
-            if (start.y > 7.5f && direction.y < 0f)
-                distance = Mathf.Max(distance, (7.5f - start.y) / direction.y);
+            if (start.x < MarineMap.MinX && direction.x > 0f)
+                distance = Mathf.Max(distance, (MarineMap.MinX - start.x) / direction.x);
+            if (start.x > MarineMap.MaxX && direction.x < 0f)
+                distance = Mathf.Max(distance, (MarineMap.MaxX - start.x) / direction.x);
+            if (start.y < MarineMap.MinZ && direction.y > 0f)
+                distance = Mathf.Max(distance, (MarineMap.MinZ - start.y) / direction.y);
+            if (start.y > MarineMap.MaxZ && direction.y < 0f)
+                distance = Mathf.Max(distance, (MarineMap.MaxZ - start.y) / direction.y);
             Vector2 point = start + direction * distance;
             // The clamp also covers routes that miss the field or point away from it.
-            return new Vector2(Mathf.Clamp(point.x, -10f, 10f),
-                Mathf.Clamp(point.y, -8f, 7.5f));
+            return new Vector2(Mathf.Clamp(point.x, MarineMap.MinX, MarineMap.MaxX),
+                Mathf.Clamp(point.y, MarineMap.MinZ, MarineMap.MaxZ));
         }
 
         /// <summary>

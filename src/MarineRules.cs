@@ -70,10 +70,10 @@ namespace Lanravan
             var p = ship.Motion.Position; float r = ship.Specs.Radius;
             // Only a hull wholly past an edge counts: x beyond ±10, y below -8 or above 7.5. A
             // hull straddling an edge stays in play.
-            bool west = p.x + r <= -10f;
-            bool east = p.x - r >= 10f;
-            bool south = p.y + r <= -8f;
-            bool north = p.y - r >= 7.5f;
+            bool west = p.x + r <= MarineMap.MinX;
+            bool east = p.x - r >= MarineMap.MaxX;
+            bool south = p.y + r <= MarineMap.MinZ;
+            bool north = p.y - r >= MarineMap.MaxZ;
             if (!west && !east && !south && !north) return Staying;
             // A ship that leaves before ever entering is a miss, whichever edge it crosses.
             if (!ship.HasEntered) return NoGate;

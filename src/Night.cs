@@ -223,10 +223,10 @@ namespace Lanravan
             float r = ship.Specs.Radius;
             // The box is 2 either side of the start in x and 1 in y, cut to the field edges shrunk
             // by the ship radius.
-            float minX = Mathf.Max(-10f + r, Config.tutorialStart.x - 2f);
-            float maxX = Mathf.Min(10f - r, Config.tutorialStart.x + 2f);
-            float minY = Mathf.Max(-8f + r, Config.tutorialStart.y - 1f);
-            float maxY = Mathf.Min(7.5f - r, Config.tutorialStart.y + 1f);
+            float minX = Mathf.Max(MarineMap.MinX + r, Config.tutorialStart.x - 2f);
+            float maxX = Mathf.Min(MarineMap.MaxX - r, Config.tutorialStart.x + 2f);
+            float minY = Mathf.Max(MarineMap.MinZ + r, Config.tutorialStart.y - 1f);
+            float maxY = Mathf.Min(MarineMap.MaxZ - r, Config.tutorialStart.y + 1f);
             // 180 minus the heading mirrors the x motion, and negating it mirrors the y motion. A
             // heading of 30 becomes 150 at a side wall or -30 at a top or bottom wall.
             if (p.x < minX || p.x > maxX) { motion.Heading = 180f - motion.Heading; p.x = Mathf.Clamp(p.x, minX, maxX); }

@@ -116,10 +116,10 @@ namespace Lanravan
             if (!Finite(point)) throw new ArgumentException("Invalid wave position.");
             float radius = ShipSpecs.ForKind(entry.kind).Radius;
             var heading = ShipMotion.Direction(entry.heading);
-            bool west = point.x + radius <= -10f;
-            bool east = point.x - radius >= 10f;
-            bool south = point.y + radius <= -8f;
-            bool north = point.y - radius >= 7.5f;
+            bool west = point.x + radius <= MarineMap.MinX;
+            bool east = point.x - radius >= MarineMap.MaxX;
+            bool south = point.y + radius <= MarineMap.MinZ;
+            bool north = point.y - radius >= MarineMap.MaxZ;
             if (!(west || east || south || north) || (west && heading.x <= 0f) || (east && heading.x >= 0f) ||
                 (south && heading.y <= 0f) || (north && heading.y >= 0f))
                 throw new ArgumentException("Wave hull must start outside the sea and head inward.");

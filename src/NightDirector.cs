@@ -648,7 +648,7 @@ namespace Lanravan
             float r = ship.Specs.Radius;
             // The sea spans x from -10 to 10 and y from -8 to 7.5. A hull counts as gone only once
             // its whole radius is past an edge, so a ship of radius 0.5 at x = 10.4 is still in.
-            return p.x + r < -10 || p.x - r > 10 || p.y + r < -8 || p.y - r > 7.5f;
+            return p.x + r < MarineMap.MinX || p.x - r > MarineMap.MaxX || p.y + r < MarineMap.MinZ || p.y - r > MarineMap.MaxZ;
         }
 
         /// <summary>Position of the drawn hull nearest the pointer, hit-tested against its padded screen-space box.</summary>

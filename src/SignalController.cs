@@ -69,8 +69,8 @@ namespace Lanravan
         public static Vector2 OnSea(Vector2 waypoint)
         {
             return new Vector2(
-                Mathf.Clamp(waypoint.x, -10f, 10f),
-                Mathf.Clamp(waypoint.y, -8f, 7.5f));
+                Mathf.Clamp(waypoint.x, MarineMap.MinX, MarineMap.MaxX),
+                Mathf.Clamp(waypoint.y, MarineMap.MinZ, MarineMap.MaxZ));
         }
 
         // A waypoint right beside the ship names no turn and is rejected.

@@ -263,8 +263,8 @@ namespace Lanravan
             for (int i = 0; i < Patches; i++)
             {
                 patchCentre[i] = new Vector2(
-                    Mathf.Lerp(-10f, 10f, (float)random.NextDouble()),
-                    Mathf.Lerp(-8f, 7.5f, (float)random.NextDouble()));
+                    Mathf.Lerp(MarineMap.MinX, MarineMap.MaxX, (float)random.NextDouble()),
+                    Mathf.Lerp(MarineMap.MinZ, MarineMap.MaxZ, (float)random.NextDouble()));
                 // Radii run from 2.6 to 5.
                 patchRadius[i] = 2.6f + (float)random.NextDouble() * 2.4f;
             }
