@@ -59,7 +59,7 @@ namespace Lanravan
             back.raycastTarget = false;
 
             // The medallion: a circle with the speaker's head in it.
-            faceFrame = Rect(panel, "Head", new Vector2(0, 0.5f), new Vector2(-6, 0), new Vector2(78, 78));
+            faceFrame = Rect(panel, "Head", new Vector2(0, 0.5f), new Vector2(-6, 0), new Vector2(Medal, Medal));
             faceFrame.pivot = new Vector2(0, 0.5f);
             faceFrame.anchoredPosition = new Vector2(-6f, 0f);
             faceBack = faceFrame.gameObject.AddComponent<Image>();
@@ -82,7 +82,7 @@ namespace Lanravan
             face.raycastTarget = false;
             // The ring is created after the crop, so as a later sibling it draws over the
             // portrait.
-            ring = Rect(faceFrame, "Medallion ring", new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(78, 78)).gameObject.AddComponent<Image>();
+            ring = Rect(faceFrame, "Medallion ring", new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(Medal, Medal)).gameObject.AddComponent<Image>();
             ring.raycastTarget = false;
             ring.enabled = false;
 

@@ -59,8 +59,7 @@ namespace Lanravan
         public void Add(float amount)
         {
             Check(amount, nameof(amount));
-            // 100 here equals Capacity.
-            this.amount = Math.Min(100d, this.amount + amount);
+            this.amount = Math.Min(Capacity, this.amount + amount);
             if (this.amount > 0) emptySeconds = 0;
         }
     }

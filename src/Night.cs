@@ -283,8 +283,7 @@ namespace Lanravan
             foreach (var ship in ships)
             {
                 int exit = MarineRules.LeavingGate(ship);
-                // -2 is treated as still on the field. -1 is treated as leaving by no gate.
-                if (exit == -2) continue;
+                if (exit == MarineRules.Staying) continue;
                 if (ship.IsToby)
                 {
                     // A departing Toby ship resolves without counting as saved or raising an
@@ -293,7 +292,7 @@ namespace Lanravan
                     else Lose(ship, ShipFate.Missed, FailCause.DeliveryLost);
                     continue;
                 }
-                if (exit == -1) { Lose(ship, ShipFate.Missed, FailCause.MissedExit); continue; }
+                if (exit == MarineRules.NoGate) { Lose(ship, ShipFate.Missed, FailCause.MissedExit); continue; }
                 // A negative Gate accepts any exit gate.
                 if (ship.Gate >= 0 && exit != ship.Gate) { Lose(ship, ShipFate.WrongGate, FailCause.WrongGate); continue; }
                 if (!ship.ResolveOnce()) continue;
@@ -344,8 +343,8 @@ namespace Lanravan
         {
             // Low and critical are announced once per shift. Empty is armed again by FuelRestored
             // once fuel rises above 0.
-            if (Fuel.Amount <= 25 && !lowAnnounced) { lowAnnounced = true; events.Add(new NightEvent(NightEventType.FuelLow, -1, default, Fuel.Amount)); }
-            if (Fuel.Amount <= 10 && !criticalAnnounced) { criticalAnnounced = true; events.Add(new NightEvent(NightEventType.FuelCritical, -1, default, Fuel.Amount)); }
+            if (Fuel.Amount <= FuelModel.LowThreshold && !lowAnnounced) { lowAnnounced = true; events.Add(new NightEvent(NightEventType.FuelLow, -1, default, Fuel.Amount)); }
+            if (Fuel.Amount <= FuelModel.CriticalThreshold && !criticalAnnounced) { criticalAnnounced = true; events.Add(new NightEvent(NightEventType.FuelCritical, -1, default, Fuel.Amount)); }
             if (Fuel.Amount <= 0 && !emptyAnnounced) { emptyAnnounced = true; events.Add(new NightEvent(NightEventType.FuelEmpty, -1, default, 0)); }
             if (Fuel.Amount > 0 && emptyAnnounced) { emptyAnnounced = false; events.Add(new NightEvent(NightEventType.FuelRestored, -1, default, Fuel.Amount)); }
         }
@@ -410,7 +409,7 @@ namespace Lanravan
             foreach (var w in Config.waves) if (w.toby) tobyTimes.Add(w.time);
             tobyTimes.Sort();
             elapsed = 0; Saved = 0; CargoReceived = 0;
-            Fuel = new FuelModel(Config.burnPerSecond, 100);
+            Fuel = new FuelModel(Config.burnPerSecond, FuelModel.Capacity);
             Delivery = new DeliveryModel();
             Signal = new SignalController();
             Delivery.SecondsUntilSpawn = tobyTimes.Count > 0 ? tobyTimes[0] : float.PositiveInfinity;
@@ -499,11 +498,9 @@ namespace Lanravan
         static bool Safe(Vector2 position, WaveEntry wave, List<ShipState> ships)
         {
             var specs = ShipSpecs.ForKind(wave.kind);
-            // Half of a 1/60 s slice, doubled back to one full slice. A start is tested now and
-            // one step ahead, against each other ship also moved one step ahead, so the spawned
-            // ship cannot overlap another ship during its first step.
-            const float half = 1f / 120f;
-            var mid = position + ShipMotion.Direction(wave.heading) * specs.Speed * half * 2;
+            // A start is tested now and one step ahead, against each other ship also moved one step
+            // ahead, so the spawned ship cannot overlap another ship during its first step.
+            var mid = position + ShipMotion.Direction(wave.heading) * specs.Speed * ShipMotion.StepSeconds;
             if (MarineRules.GroundCollision(position, specs.Radius) || MarineRules.GroundCollision(mid, specs.Radius)) return false;
             foreach (var other in ships)
             {
@@ -511,7 +508,7 @@ namespace Lanravan
                 // Clearance is both radii plus a 0.15 margin. For radii 0.5 and 0.4 it is 1.05,
                 // compared as 1.1025 against squared distances.
                 float clear = specs.Radius + other.Specs.Radius + 0.15f;
-                var next = ShipMotion.Advance(other.Motion, other.Specs, half * 2).Position;
+                var next = ShipMotion.Advance(other.Motion, other.Specs, ShipMotion.StepSeconds).Position;
                 if ((position - other.Motion.Position).sqrMagnitude <= clear * clear ||
                     (mid - next).sqrMagnitude <= clear * clear) return false;
             }

@@ -514,7 +514,7 @@ namespace Lanravan
                     // Between consecutive path samples the other hull is stepped six times by 1/60
                     // s, 0.1 s of sailing in all; sample 0 uses its current state.
                     if (i > 0)
-                        for (int step = 0; step < 6; step++) motion = ShipMotion.Advance(motion, other.Specs, 1f / 60f);
+                        for (int step = 0; step < 6; step++) motion = ShipMotion.Advance(motion, other.Specs, ShipMotion.StepSeconds);
                     // Stepping comes before this skip, so off-map samples still move the other
                     // hull on and later samples stay in time.
                     if (!MarineMap.Contains(MarineMap.ToWorld(path[i].x, path[i].y))) continue;
@@ -537,7 +537,7 @@ namespace Lanravan
                 else if (stranded) { unsafe_ = true; outcome = "на камни!"; }
                 else if (open >= 0 && (selected.Gate < 0 || open == selected.Gate)) { outcome = selected.Commands == 0 ? "идеальный курс" : "курс в свой проход"; gate = NightArt.GateColors[open]; }
                 else if (open >= 0) outcome = "это чужой проход";
-                else if (open == -1) outcome = "мимо вешек";
+                else if (open == MarineRules.NoGate) outcome = "мимо вешек";
             }
             preview.Show(path, unsafe_, gate);
             previewShown = true;

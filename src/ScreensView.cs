@@ -124,7 +124,7 @@ namespace Lanravan
 
             authors = Card("Authors", new Vector2(560, 360));
             Text(authors, "Heading", "Авторы", 26, FontStyle.Bold, new Vector2(0, -24), new Vector2(500, 36), TextAnchor.MiddleCenter, true);
-            Text(authors, "Credits", "Анна Светлова\nОлег Светлов\n\nСделано для геймджема, ноябрь 2026\n\nСпасибо, что не дали погаснуть маяку", 16, FontStyle.Normal, new Vector2(0, -70), new Vector2(500, 200), TextAnchor.UpperCenter, true);
+            Text(authors, "Credits", EndingView.Credits, 16, FontStyle.Normal, new Vector2(0, -70), new Vector2(500, 200), TextAnchor.UpperCenter, true);
             AddButton(CardButton(authors, "Назад", new Vector2(0, 26), Amber), "menu");
 
             calendar = gameObject.AddComponent<CalendarView>();

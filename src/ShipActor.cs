@@ -262,7 +262,7 @@ namespace Lanravan
                     // length otherwise. Length 0.9 and a 2-unit sprite give a scale of 0.72. The
                     // 1e-3 floor guards against empty sprites.
                     spriteView.transform.localScale = Vector3.one
-                                                      * (type.length * (artView >= 0 ? 1.6f : 1.3f)
+                                                      * (type.length * (artView >= 0 ? NightArt.ShipSize : 1.3f)
                                                          / Mathf.Max(artSize, 1e-3f));
                     spriteView.transform.position = transform.position + Vector3.up * 0.22f;
 
@@ -315,7 +315,7 @@ namespace Lanravan
                     halo.color = glow;
                     // The glow is 1.25 times the painted width (1.6 × length), squashed to 45%
                     // height into a flat ellipse under the hull.
-                    float glowSize = type.length * 1.6f * 1.25f / Mathf.Max(halo.sprite.bounds.size.x, 1e-3f);
+                    float glowSize = type.length * NightArt.ShipSize * 1.25f / Mathf.Max(halo.sprite.bounds.size.x, 1e-3f);
                     halo.transform.localScale = new Vector3(glowSize, glowSize * 0.45f, 1f);
                     if (camera != null)
                     {

@@ -26,8 +26,8 @@ namespace Lanravan
         readonly List<SpeechItem> waiting = new List<SpeechItem>();
         float elapsed, gap;
         /// Far enough back that the first reaction is not held back.
-        float sinceReaction = 9f;
-        float sinceRefusal = 3f;
+        float sinceReaction = ReactionPause;
+        float sinceRefusal = RefusalRepeat;
         string lastRefusal;
 
         public SpeechItem Current { get; private set; }
@@ -145,8 +145,8 @@ namespace Lanravan
             Current = null;
             gap = 0;
             // This resets the timers so that the next reaction or refusal is not held back.
-            sinceReaction = 9f;
-            sinceRefusal = 3f;
+            sinceReaction = ReactionPause;
+            sinceRefusal = RefusalRepeat;
             lastRefusal = null;
         }
 
