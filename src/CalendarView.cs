@@ -175,7 +175,7 @@ namespace Lanravan
             menuButton = MakeButton(board, "Меню · M", new Rect(920, 541.3334f,
                 146.66667f, 36), Muted);
             prompt = Label(board, "Prompt", 13, FontStyle.Normal, TextAnchor.MiddleLeft, Cream);
-            Place(prompt.rectTransform, new Rect(ArtHeight, 537.3334f, 186.66667f, 44));
+            Place(prompt.rectTransform, new Rect(1080, 537.3334f, 186.66667f, 44));
             prompt.text = "Enter — начать вахту\nПробел — дальше";
 
             // Armed for day 1 with no campaign, so the freshly built card already shows a valid

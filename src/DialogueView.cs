@@ -67,11 +67,11 @@ namespace Lanravan
             faceBack.raycastTarget = false;
             // The circle itself: a masked child inside the medallion.
             RectTransform mask = Rect(faceFrame, "Head crop", new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(62.4f, 62.4f));
-            Image mask0 = mask.gameObject.AddComponent<Image>();
-            mask0.raycastTarget = false;
+            Image baseFill = mask.gameObject.AddComponent<Image>();
+            baseFill.raycastTarget = false;
             faceMask = mask.gameObject.AddComponent<Mask>();
             faceMask.showMaskGraphic = true;
-            mask0.color = new Color32(0xEC, 0xE4, 0xCE, 0xFF); // ground for the image's transparent corners
+            baseFill.color = new Color32(0xEC, 0xE4, 0xCE, 0xFF); // ground for the image's transparent corners
             // The portrait is taller than its native square and the oval takes a piece off the
             // top, so it goes a little above centre or the shoulders are what comes out.
             RectTransform portrait = Rect(mask, "Portrait", new Vector2(0.5f, 1), Vector2.zero, new Vector2(62.4f, 86.112f));

@@ -415,8 +415,7 @@ namespace Lanravan
 
         public void Mark(Vector2 start, float heading, ShipKind kind, bool toby, float secondsLeft)
         {
-            int markerIndex = used++;
-            Marker marker = Take(markerIndex);
+            Marker marker = Take(used++);
             Vector2 forward = ShipMotion.Direction(heading);
             // The marker sits 0.45 past the field edge along the heading, so it is drawn inside
             // the field and not on the border.
@@ -530,14 +529,14 @@ namespace Lanravan
         {
             // 0.14 s at 44100 Hz gives 6174 mono samples of an 880 Hz sine at amplitude 0.3.
             int count = Mathf.RoundToInt(0.14f * 44100f);
-            float target = 880f;
+            float frequency = 880f;
             float[] samples = new float[count];
             for (int i = 0; i < count; i++)
             {
                 // A 5 ms linear rise and a 50 ms fall keep the clip from clicking at its ends.
                 float envelope = Mathf.Min(1f, i / (0.005f * 44100f)) *
                     Mathf.Min(1f, (count - i) / (0.05f * 44100f));
-                samples[i] = Mathf.Sin(2f * Mathf.PI * target * i / 44100f) * 0.3f * envelope;
+                samples[i] = Mathf.Sin(2f * Mathf.PI * frequency * i / 44100f) * 0.3f * envelope;
             }
             AudioClip clip = AudioClip.Create("Entry warning", count, 1, 44100, false);
             clip.SetData(samples, 0);

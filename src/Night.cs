@@ -248,8 +248,8 @@ namespace Lanravan
             schedule.Update(elapsed, ships, events, pending,
                 canSpawn && elapsed <= Config.durationSeconds - 20f + 0.00001, SpawnShip, freeBerth);
             // A countdown is shown only when no delivery is under way. Otherwise it is 0.
-            bool toby = Delivery.Stage == DeliveryStage.Expected || Delivery.Stage == DeliveryStage.Complete || Delivery.Stage == DeliveryStage.Lost;
-            Delivery.SecondsUntilSpawn = toby ? schedule.SecondsToToby(elapsed) : 0;
+            bool waiting = Delivery.Stage == DeliveryStage.Expected || Delivery.Stage == DeliveryStage.Complete || Delivery.Stage == DeliveryStage.Lost;
+            Delivery.SecondsUntilSpawn = waiting ? schedule.SecondsToToby(elapsed) : 0;
         }
 
         void SpawnShip(WaveEntry entry, Vector2 position)

@@ -497,13 +497,13 @@ namespace Lanravan
             // 1000 s so Predict receives a finite delay.
             if (float.IsInfinity(delay) || float.IsNaN(delay)) delay = 1000;
             Vector2[] path = ShipMotion.Predict(selected, target, delay);
-            bool unsafe_ = !valid;
-            for (int i = 0; i < path.Length && !unsafe_ && !selected.Invulnerable; i++)
-                if (MarineMap.Contains(MarineMap.ToWorld(path[i].x, path[i].y)) && MarineRules.Grounded(path[i], selected.Specs.Radius, rocks)) unsafe_ = true;
+            bool danger = !valid;
+            for (int i = 0; i < path.Length && !danger && !selected.Invulnerable; i++)
+                if (MarineMap.Contains(MarineMap.ToWorld(path[i].x, path[i].y)) && MarineRules.Grounded(path[i], selected.Specs.Radius, rocks)) danger = true;
             // Routing the cursor through a moving ship is a preview problem, not a safe route.
             // Keep the simulation's collision semantics but predict the other hull at the same sample times.
             foreach (ShipState other in sim.Ships) {
-                if (unsafe_) break;
+                if (danger) break;
                 if (selected.Invulnerable) break;
                 if (other == selected || other.Resolved || other.Moored || other.Invulnerable) continue;
                 // Advanced states are kept in this local and never assigned back, so the preview
@@ -518,13 +518,13 @@ namespace Lanravan
                     // Stepping comes before this skip, so off-map samples still move the other
                     // hull on and later samples stay in time.
                     if (!MarineMap.Contains(MarineMap.ToWorld(path[i].x, path[i].y))) continue;
-                    if (Vector2.Distance(motion.Position, path[i]) <= minDistance) { unsafe_ = true; break; }
+                    if (Vector2.Distance(motion.Position, path[i]) <= minDistance) { danger = true; break; }
                 }
             }
-            string outcome = unsafe_ ? "опасный курс!" : "курс передан";
+            string outcome = danger ? "опасный курс!" : "курс передан";
             Color? gate = null;
             // The gate verdict is worked out only for a route already judged clean and valid.
-            if (!unsafe_ && !selected.Invulnerable && valid)
+            if (!danger && !selected.Invulnerable && valid)
             {
                 bool stranded;
                 int open = MarineRules.PredictGate(selected, target, delay, 60, out stranded, rocks);
@@ -532,14 +532,14 @@ namespace Lanravan
                 {
                     bool docks = DeliveryModel.PredictDocking(selected, target, delay, 60);
                     outcome = docks ? "Тоби пришвартуется" : stranded ? "на камни!" : "мимо причала";
-                    if (docks) gate = NightArt.CorridorColor; else if (stranded) unsafe_ = true;
+                    if (docks) gate = NightArt.CorridorColor; else if (stranded) danger = true;
                 }
-                else if (stranded) { unsafe_ = true; outcome = "на камни!"; }
+                else if (stranded) { danger = true; outcome = "на камни!"; }
                 else if (open >= 0 && (selected.Gate < 0 || open == selected.Gate)) { outcome = selected.Commands == 0 ? "идеальный курс" : "курс в свой проход"; gate = NightArt.GateColors[open]; }
                 else if (open >= 0) outcome = "это чужой проход";
                 else if (open == MarineRules.NoGate) outcome = "мимо вешек";
             }
-            preview.Show(path, unsafe_, gate);
+            preview.Show(path, danger, gate);
             previewShown = true;
             return outcome;
         }

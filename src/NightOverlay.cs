@@ -41,8 +41,8 @@ namespace Lanravan
             if (canvas == null) { return; }
             // This reuses any label older than FlashSeconds. A new label is built only when every
             // existing one is still showing.
-            var loanee = flashBorn.FindIndex(born => Time.unscaledTime - born > FlashSeconds);
-            if (loanee < 0)
+            var slot = flashBorn.FindIndex(born => Time.unscaledTime - born > FlashSeconds);
+            if (slot < 0)
             {
                 var label = Label("Flash", 17, tint);
                 label.fontStyle = FontStyle.Bold;
@@ -52,13 +52,13 @@ namespace Lanravan
                 flashes.Add(label);
                 flashAt.Add(world);
                 flashBorn.Add(Time.unscaledTime);
-                loanee = flashes.Count - 1;
+                slot = flashes.Count - 1;
             }
-            flashes[loanee].text = text;
-            flashes[loanee].color = tint;
-            flashAt[loanee] = world;
-            flashBorn[loanee] = Time.unscaledTime;
-            flashes[loanee].gameObject.SetActive(true);
+            flashes[slot].text = text;
+            flashes[slot].color = tint;
+            flashAt[slot] = world;
+            flashBorn[slot] = Time.unscaledTime;
+            flashes[slot].gameObject.SetActive(true);
             LastFlash = text;
             // The label is placed at once, so a reused one does not show for a frame at its
             // previous ship's position.
@@ -149,12 +149,12 @@ namespace Lanravan
             const float pointerBase = 32f;
             // A ship showing a sprite takes its name just above the drawing. Otherwise the name
             // sits a fixed 32 units above the transform.
-            var triangle = tobyShip != null && tobyShip.ShownSprite != null;
+            var drawn = tobyShip != null && tobyShip.ShownSprite != null;
             var visible = tobyTarget != null && tobyTarget.gameObject.activeInHierarchy
                 && Place(tobyName.rectTransform,
-                    triangle ? tobyShip.DrawingTop : tobyTarget.position,
+                    drawn ? tobyShip.DrawingTop : tobyTarget.position,
                     canvas.worldCamera,
-                    triangle ? 10f : pointerBase);
+                    drawn ? 10f : pointerBase);
             if (tobyName.gameObject.activeSelf != visible) { tobyName.gameObject.SetActive(visible); }
             if (pier != null) { pier.Refresh(); }
             if (entries != null) { entries.Refresh(); }

@@ -393,19 +393,19 @@ namespace Lanravan
         static AudioClip Hiss()
         {
             // 44100 samples at 22050 Hz make a two-second mono loop.
-            var sour = new float[44100];
+            var samples = new float[44100];
             // A fixed seed gives the same hiss on every run.
             var r = new System.Random(7);
             float last = 0f;
-            for (int i = 0; i < sour.Length; i++)
+            for (int i = 0; i < samples.Length; i++)
             {
                 // This is a one-pole low-pass over white noise. The 0.25 step softens the noise,
                 // and halving keeps samples within ±0.5.
                 last += ((float)r.NextDouble() * 2f - 1f - last) * 0.25f;
-                sour[i] = last * 0.5f;
+                samples[i] = last * 0.5f;
             }
-            var clip = AudioClip.Create("Storm rain", sour.Length, 1, 22050, false);
-            clip.SetData(sour, 0);
+            var clip = AudioClip.Create("Storm rain", samples.Length, 1, 22050, false);
+            clip.SetData(samples, 0);
             return clip;
         }
     }
