@@ -105,7 +105,7 @@ namespace Lanravan
                 // Docking progress starts on the call after zone entry, because the branches are
                 // exclusive.
                 stageElapsed += dt;
-                StageProgress = (float)System.Math.Min(1.0, stageElapsed / DockSeconds);
+                StageProgress = (float)Math.Min(1.0, stageElapsed / DockSeconds);
                 var motion = ship.Motion;
                 motion.Position = Vector2.Lerp(dockingStart, Berth, StageProgress);
                 // DeltaAngle takes the shorter way round. From 350 the heading climbs to 360,
@@ -123,7 +123,7 @@ namespace Lanravan
             {
                 stageElapsed += dt;
                 // Validate keeps unloadSeconds above zero, so this never divides by zero.
-                StageProgress = (float)System.Math.Min(1.0, stageElapsed / config.unloadSeconds);
+                StageProgress = (float)Math.Min(1.0, stageElapsed / config.unloadSeconds);
                 if (stageElapsed >= config.unloadSeconds)
                 {
                     Stage = DeliveryStage.Complete; StageProgress = 1f; Runs++;

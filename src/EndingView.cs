@@ -141,7 +141,7 @@ namespace Lanravan
             int tier = Tier(saved, total);
             // The clamp keeps the count of lost ships from going negative if saved exceeds total.
             // Example: 7 of 9 gives 2.
-            int lost = UnityEngine.Mathf.Max(0, total - saved);
+            int lost = Mathf.Max(0, total - saved);
             // The tier indexes VerdictTitles directly, so it has to fall in 0..3. Any tier other
             // than 1 to 3 reads as the flawless text.
             verdictTitle.text = VerdictTitles[tier];
@@ -287,8 +287,7 @@ namespace Lanravan
             verdictBody.gameObject.SetActive(speaking);
             if (creditsArt != null)
                 creditsArt.color = new Color(1f, 1f, 1f, stage >= 3 ? 1f : 0f);
-            creditsText.rectTransform.anchoredPosition =
-                stage >= 3 ? new Vector2(0f, 0f) : Vector2.zero;
+            creditsText.rectTransform.anchoredPosition = Vector2.zero;
             buttons.gameObject.SetActive(stage == 3);
         }
 

@@ -222,19 +222,19 @@ namespace Lanravan
         /// </summary>
         private static void ApplyScreen(bool full)
         {
-            if (UnityEngine.Application.isEditor || ScreenGiven || Web) return;
+            if (Application.isEditor || ScreenGiven || Web) return;
 
             var wanted = full ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed;
             // Already in the wanted mode, so no resolution change is issued.
-            if (UnityEngine.Screen.fullScreenMode == wanted) return;
+            if (Screen.fullScreenMode == wanted) return;
 
             if (full)
             {
-                UnityEngine.Screen.SetResolution(
-                    UnityEngine.Display.main.systemWidth, UnityEngine.Display.main.systemHeight, wanted);
+                Screen.SetResolution(
+                    Display.main.systemWidth, Display.main.systemHeight, wanted);
                 return;
             }
-            UnityEngine.Screen.SetResolution(1280, 720, wanted);
+            Screen.SetResolution(1280, 720, wanted);
         }
 
         /// <summary>Flips fullscreen from the ◱ button. Desktop and browser both.</summary>

@@ -60,7 +60,7 @@ namespace Lanravan
 
         public static readonly string[] RockLayers = { "West rocks", "East rocks", "West rocks foam", "East rocks foam" };
 
-        [SerializeField] private UnityEngine.Camera view;
+        [SerializeField] private Camera view;
         [SerializeField] private Stage0MapPreview source;
         [SerializeField] private SpriteRenderer pool;
         [SerializeField] private SpriteRenderer sea;
@@ -306,7 +306,7 @@ namespace Lanravan
             }
 
             // A long same-colour fall of the lamp on the water.
-            SpriteRenderer sheen = Stand("Lamp on the water", glow, MarineMap.ToWorld(0.0f + 8.7f, -6.6f, 0f),
+            SpriteRenderer sheen = Stand("Lamp on the water", glow, MarineMap.ToWorld(8.7f, -6.6f, 0f),
                 6.5f, new Vector2(0.5f, 0.5f), ReflectionOrder, new Color(LampLight.r, LampLight.g, LampLight.b, 0.16f));
             sheen.transform.localScale = new Vector3(sheen.transform.localScale.x, sheen.transform.localScale.y * 0.5f, 1f);
 

@@ -94,7 +94,7 @@ namespace Lanravan
         private int unlockedFrame = -1;
 
         /// <summary>Invoked after dawn to move on to the next night.</summary>
-        public System.Action ContinueRequested;
+        public Action ContinueRequested;
         private readonly Vector3[] corners = new Vector3[8];
 
         /// <summary>Other systems may read player-facing sounds without being able to replace the director's simulation effects.</summary>

@@ -97,7 +97,7 @@ namespace Lanravan
                         break;
                     case NightEventType.ShipLost:
                         // For losses, ev.Value carries the fail cause as a number.
-                        switch ((FailCause)(int)ev.Value)
+                        switch ((FailCause)ev.Value)
                         {
                             case FailCause.Grounded: Once(talk, "MIC_LOSS_01", SpeechKind.Warning, 10f); break;
                             case FailCause.ShipsCollided: Once(talk, "MIC_LOSS_02", SpeechKind.Warning, 10f); break;
