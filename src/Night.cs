@@ -408,7 +408,7 @@ namespace Lanravan
             schedule = new WaveSchedule(Config);
             foreach (var w in Config.waves) if (w.toby) tobyTimes.Add(w.time);
             tobyTimes.Sort();
-            elapsed = 0; Saved = 0; CargoReceived = 0;
+            elapsed = 0; CargoReceived = 0;
             Fuel = new FuelModel(Config.burnPerSecond, FuelModel.Capacity);
             Delivery = new DeliveryModel();
             Signal = new SignalController();

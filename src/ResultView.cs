@@ -9,13 +9,13 @@ namespace Lanravan
     {
         private static readonly Color32 Primary = new Color32(244, 190, 93, 255);
         private static readonly Color32 Secondary = new Color32(92, 120, 128, 255);
-        [SerializeField] private RectTransform panel = default!;
-        [SerializeField] private Text title = default!;
-        [SerializeField] private Text body = default!;
-        [SerializeField] private Text retryLabel = default!;
-        [SerializeField] private Text nextLabel = default!;
-        [SerializeField] private Button retry = default!;
-        [SerializeField] private Button next = default!;
+        [SerializeField] private RectTransform panel;
+        [SerializeField] private Text title;
+        [SerializeField] private Text body;
+        [SerializeField] private Text retryLabel;
+        [SerializeField] private Text nextLabel;
+        [SerializeField] private Button retry;
+        [SerializeField] private Button next;
 
         /// <summary>
         /// These properties stay null-safe, so they can be read before Configure has run.
